@@ -1,0 +1,47 @@
+namespace Evvovik {
+    using System;
+    using System.Runtime.ExceptionServices;
+    using System.Runtime.InteropServices;
+    
+    internal partial class AjatMaskerHandle : IDisposable {
+        /// <summary>
+        /// Null until set. The handle owns this pointer and releases it through Destroy on both
+        /// dispose and finalize.
+        /// </summary>
+        private unsafe AjatMasker* _ptr;
+        
+        public unsafe AjatMaskerHandle() {
+            _ptr = null;
+        }
+        
+        private void Destruct() {
+            Destroy();
+        }
+        
+        private void FinalizeNative() {
+            Destroy();
+        }
+        
+        /// <summary>
+        /// Hands out the raw pointer but keeps ownership, so the caller must not free it.
+        /// </summary>
+        public static unsafe implicit operator AjatMasker*(AjatMaskerHandle an) {
+            return an._ptr;
+        }
+        
+        [HandleProcessCorruptedStateExceptions()]
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0) {
+            if (A_0) {
+                Destroy();
+            }
+            else {
+                Destroy();
+            }
+        }
+        
+        public void Dispose() {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}

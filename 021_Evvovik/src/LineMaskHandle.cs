@@ -1,0 +1,63 @@
+namespace Evvovik {
+    using System;
+    using System.Runtime.CompilerServices;
+    using System.Runtime.ExceptionServices;
+    using System.Runtime.InteropServices;
+    
+    internal partial class LineMaskHandle : IDisposable {
+        private unsafe std.NativeLineBuffer* _ptr;
+        
+        /// <summary>
+        /// Takes ownership of t, which Dispose or finalization will later pass to Destroy.
+        /// </summary>
+        public unsafe LineMaskHandle(std.NativeLineBuffer* t) {
+            _ptr = t;
+        }
+        
+        public unsafe LineMaskHandle() {
+            _ptr = null;
+        }
+        
+        private void Destruct() {
+            Destroy();
+        }
+        
+        private void FinalizeNative() {
+            Destroy();
+        }
+        
+        [SpecialName()]
+        public unsafe LineMaskHandle op_Assign(LineMaskHandle an) {
+            // Self-assignment is skipped so the pointer is not detached from the handle that is
+            // also receiving it.
+            if ((this != an)) {
+                Attach(an.Detach());
+            }
+            return this;
+        }
+        
+        [SpecialName()]
+        public static unsafe std.NativeLineBuffer* op_MemberSelection(LineMaskHandle an) {
+            return an._ptr;
+        }
+        
+        public static unsafe implicit operator std.NativeLineBuffer*(LineMaskHandle an) {
+            return an._ptr;
+        }
+        
+        [HandleProcessCorruptedStateExceptions()]
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0) {
+            if (A_0) {
+                Destroy();
+            }
+            else {
+                Destroy();
+            }
+        }
+        
+        public void Dispose() {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}
