@@ -49,7 +49,7 @@ namespace Evvovik.DataProcessing.Base.ComponentTypes
         }
 
         /// <summary>The metadata store shared by the host and all components.</summary>
-        protected DPMetaDataStorage GlobalMetaData
+        public DPMetaDataStorage GlobalMetaData
         {
             get { return _metaData ?? (_metaData = new DPMetaDataStorage()); }
         }

@@ -251,7 +251,7 @@ namespace Evvovik.DataProcessing.Server.DPManager
 
         void IDPComponentHost.OnOutput(BasicDPComponent component, object dataObject)
         {
-            var blob = dataObject as byte[] ?? (dataObject as BasicResult<byte[]>)?.Result;
+            var blob = dataObject as byte[] ?? (dataObject as BasicResult<byte[]>)?.Data;
             byte[] bytes;
             string name;
             if (blob != null && blob.Length > 0 && (blob[0] == '<' || (blob.Length > 3 && blob[3] == '<')))
