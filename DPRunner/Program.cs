@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using Evvovik.DataProcessing.Base.Definitions;
 using Evvovik.DataProcessing.Server.DPManager;
+using Evvovik.DataProcessing.Tools.Logging;
 
 namespace DPRunner
 {
@@ -39,7 +41,7 @@ namespace DPRunner
                 Console.Error.WriteLine("usage: DPRunner CHAIN.xml [--plugins DIR] [--meta KEY=VALUE]... [--out DIR] [INPUT...]");
                 return 2;
             }
-            ConfigureLogging();
+            Logger.ConfigureConsole(LogLevel.Info);
             Directory.CreateDirectory(outDir);
 
             var manager = new DPManager(false, true);
@@ -99,16 +101,6 @@ namespace DPRunner
             manager.Release();
             released.Wait();
             return error ? 1 : 0;
-        }
-
-        private static void ConfigureLogging()
-        {
-            if (NLog.LogManager.Configuration != null)
-                return;
-            var config = new NLog.Config.LoggingConfiguration();
-            var console = new NLog.Targets.ConsoleTarget("console") { Layout = "${level:uppercase=true} ${logger}: ${message}" };
-            config.AddRule(NLog.LogLevel.Info, NLog.LogLevel.Fatal, console);
-            NLog.LogManager.Configuration = config;
         }
     }
 }

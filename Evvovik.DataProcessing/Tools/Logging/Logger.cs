@@ -53,6 +53,20 @@ namespace Evvovik.DataProcessing.Tools.Logging
             return args == null || args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args);
         }
 
+        /// <summary>
+        /// For the console starts: when no NLog configuration was loaded, lines from the given
+        /// level on go to the console.
+        /// </summary>
+        public static void ConfigureConsole(LogLevel minLevel)
+        {
+            if (NLog.LogManager.Configuration != null)
+                return;
+            var config = new NLog.Config.LoggingConfiguration();
+            var console = new NLog.Targets.ConsoleTarget("console") { Layout = "${level:uppercase=true} ${logger}: ${message}" };
+            config.AddRule(ToNLog(minLevel), NLog.LogLevel.Fatal, console);
+            NLog.LogManager.Configuration = config;
+        }
+
         private static NLog.LogLevel ToNLog(LogLevel level)
         {
             return NLog.LogLevel.FromOrdinal((int)level);
