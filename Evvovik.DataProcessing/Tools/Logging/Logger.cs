@@ -27,7 +27,9 @@ namespace Evvovik.DataProcessing.Tools.Logging
     /// </summary>
     public class Logger : ILogger
     {
+        private const string ConsoleTarget = "console";
         private readonly NLog.Logger _logger;
+        private LogLevel _minLevel = LogLevel.Trace;
 
         public Logger(string name)
         {
@@ -44,13 +46,41 @@ namespace Evvovik.DataProcessing.Tools.Logging
         public void Log(LogLevel level, string format, params object[] args)
         {
             var nlogLevel = ToNLog(level);
-            if (_logger.IsEnabled(nlogLevel))
+            if (level >= _minLevel && _logger.IsEnabled(nlogLevel))
                 _logger.Log(nlogLevel, Format(format, args));
         }
 
         public string Format(string format, params object[] args)
         {
             return args == null || args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args);
+        }
+
+        /// <summary>
+        /// Lets only lines from the level on through this logger: FATAL, ERROR, WARN, INFO, DEBUG
+        /// or ALL.
+        /// </summary>
+        public void SetLevel(string level)
+        {
+            _minLevel = string.Equals(level, "ALL", StringComparison.OrdinalIgnoreCase)
+                ? LogLevel.Trace
+                : (LogLevel)Enum.Parse(typeof(LogLevel), level, true);
+        }
+
+        /// <summary>Stops writing log lines to the console.</summary>
+        public void DetachConsoleRedirector()
+        {
+            var config = NLog.LogManager.Configuration;
+            if (config?.FindTargetByName(ConsoleTarget) == null)
+                return;
+            config.RemoveTarget(ConsoleTarget);
+            NLog.LogManager.Configuration = config;
+        }
+
+        /// <summary>Flushes and closes every log target.</summary>
+        public void RemoveAllAppender()
+        {
+            NLog.LogManager.Flush();
+            NLog.LogManager.Configuration = null;
         }
 
         /// <summary>
@@ -62,7 +92,7 @@ namespace Evvovik.DataProcessing.Tools.Logging
             if (NLog.LogManager.Configuration != null)
                 return;
             var config = new NLog.Config.LoggingConfiguration();
-            var console = new NLog.Targets.ConsoleTarget("console") { Layout = "${level:uppercase=true} ${logger}: ${message}" };
+            var console = new NLog.Targets.ConsoleTarget(ConsoleTarget) { Layout = "${level:uppercase=true} ${logger}: ${message}" };
             config.AddRule(ToNLog(minLevel), NLog.LogLevel.Fatal, console);
             NLog.LogManager.Configuration = config;
         }
