@@ -2,14 +2,11 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime;
 using System.Security.Permissions;
-using System.Security.Policy;
 using System.Runtime.InteropServices;
-using System.Runtime.Remoting;
 using Microsoft.Win32;
 using System.Runtime.ExceptionServices;
 using System.Runtime.Versioning;
 using System.Xml.Serialization;
-using Evvovik.DataProcessing.Tools.LoggerWrapper;
 using Evvovik.DataProcessing.Base.DataTypes;
 
 namespace Evvovik.DataProcessing.Plugins.DenoiserPostFilter
@@ -17,6 +14,10 @@ namespace Evvovik.DataProcessing.Plugins.DenoiserPostFilter
     public class DenoiserPostFilterWrapper : System.IDisposable
     {
         private readonly c m_spDenoiserPostFilterNative;
+        public DenoiserPostFilterWrapper()
+        {
+            m_spDenoiserPostFilterNative = new c();
+        }
         private unsafe void ReleaseNativeOnDispose()
         {
             m_spDenoiserPostFilterNative.InterlockedExchange(0L);

@@ -16,6 +16,10 @@ namespace Evvovik.DataProcessing.Plugins.Detruncation
         #region  "Member Variables"
         readonly DetruncationNative m_spDetruncationNative;
         #endregion
+        public DetruncationWrapper()
+        {
+            m_spDetruncationNative = new DetruncationNative();
+        }
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using Evvovik.DataProcessing.Base.DataTypes;
-using Evvovik.DataProcessing.Tools.LoggerWrapper;
 // ReSharper disable InconsistentNaming
 
 namespace Evvovik.DataProcessing.Plugins.DiaphragmCorrector
