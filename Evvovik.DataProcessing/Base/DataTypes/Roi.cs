@@ -32,5 +32,10 @@ namespace Evvovik.DataProcessing.Base.DataTypes
         public int Y { get; set; }
         public int Width { get; set; }
         public int Height { get; set; }
+
+        public override string ToString()
+        {
+            return string.Format("({0}, {1}, {2} x {3} px)", X, Y, Width, Height);
+        }
     }
 }

@@ -37,6 +37,15 @@ namespace Evvovik.DataProcessing.Tools.CommonUtils
             return remaining.Count == 1 ? remaining[0] : new AggregateException(remaining);
         }
 
+        /// <summary>
+        /// The same for an AggregateException, kept as one: null when it holds only cancellations.
+        /// </summary>
+        public static AggregateException GetExceptionsWithoutCancellation(this AggregateException exception, ILogger logger = null)
+        {
+            var remaining = GetExceptionsWithoutCancellation((Exception)exception, logger);
+            return remaining == null ? null : remaining as AggregateException ?? new AggregateException(remaining);
+        }
+
         /// <summary>Returns the value when the condition holds, else throws ArgumentException with the message.</summary>
         public static T PropertyCheck<T>(T value, bool condition, string message)
         {
