@@ -1,5 +1,5 @@
 using System;
-using System.IO;
+using Evvovik.DataProcessing.Tools.CommonUtils;
 
 namespace Evvovik.DataProcessing.Server.DPManager
 {
@@ -24,7 +24,7 @@ namespace Evvovik.DataProcessing.Server.DPManager
         {
             if (!CheckDiskSpaceActive || string.IsNullOrEmpty(directory))
                 return null;
-            var free = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(directory))).AvailableFreeSpace;
+            var free = DiskSpace.GetDiskFreeSpaceFreeBytesAvailableToCaller(directory);
             return free < MinFreeDiskSpace
                 ? string.Format("Only {0} bytes free for {1}, {2} needed", free, directory, MinFreeDiskSpace)
                 : null;

@@ -53,5 +53,14 @@ namespace Evvovik.DataProcessing.Tools.CommonUtils
                 throw new ArgumentException(message);
             return value;
         }
+
+        /// <summary>
+        /// Lets the OpenMP threads of the native engines loaded from now on sleep while they wait
+        /// (OMP_WAIT_POLICY=PASSIVE) instead of spinning, so waiting workers leave the cores free.
+        /// </summary>
+        public static void SetOmpWaitPolicyPassive()
+        {
+            Environment.SetEnvironmentVariable("OMP_WAIT_POLICY", "PASSIVE");
+        }
     }
 }

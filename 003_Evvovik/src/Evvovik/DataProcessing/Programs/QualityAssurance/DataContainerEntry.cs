@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 
 using Evvovik.Acquisition.Common.Defines;
 using Evvovik.DataProcessing.Base.DataTypes;
-using Evvovik.DataProcessing.Base.Definitions.Implementation;
 using Evvovik.DataProcessing.Tools.CommonUtils;
 using Evvovik.DataProcessing.Tools.ProjectionMatrixStorage;
 

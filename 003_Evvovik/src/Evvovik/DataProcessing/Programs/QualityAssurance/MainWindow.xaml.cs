@@ -29,6 +29,8 @@ using System.Reflection;
 using System.Linq;
 using System.Configuration;
 using Color = System.Windows.Media.Color;
+using FontWeights = System.Windows.FontWeights;
+using Hyperlink = System.Windows.Documents.Hyperlink;
 using Paragraph = System.Windows.Documents.Paragraph;
 using Section = MigraDoc.DocumentObjectModel.Section;
 using LineSeries = OxyPlot.Series.LineSeries;
