@@ -2,22 +2,25 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using Evvovik.DataProcessing.Base.DataTypes;
 using Evvovik.DataProcessing.Base.Definitions;
 using Evvovik.DataProcessing.Server.DPManager;
+using Evvovik.DataProcessing.Tools.DATHandler;
 using Evvovik.DataProcessing.Tools.Logging;
+using Evvovik.DataProcessing.Tools.SIMHandler;
 
 namespace DPRunner
 {
     /// <summary>
     /// The start of the data-processing host: runs one chain file over the given inputs, as the
     /// Quality Assurance program does with DPManager.
-    /// usage: DPRunner CHAIN.xml [--plugins DIR] [--meta KEY=VALUE]... [--out DIR] [INPUT...]
+    /// usage: DPRunner CHAIN.xml [--plugins DIR] [--meta KEY=VALUE]... [--volume PATH] [--out DIR] [INPUT...]
     /// </summary>
     public static class Program
     {
         public static int Main(string[] args)
         {
-            string chain = null, plugins = null, outDir = ".";
+            string chain = null, plugins = null, outDir = ".", volumePath = null;
             var meta = new List<KeyValuePair<string, string>>();
             var inputs = new List<string>();
             for (int i = 0; i < args.Length; i++)
@@ -26,6 +29,7 @@ namespace DPRunner
                 {
                     case "--plugins": plugins = args[++i]; break;
                     case "--out": outDir = args[++i]; break;
+                    case "--volume": volumePath = args[++i]; break;
                     case "--meta":
                         var kv = args[++i];
                         var eq = kv.IndexOf('=');
@@ -38,11 +42,28 @@ namespace DPRunner
             }
             if (chain == null)
             {
-                Console.Error.WriteLine("usage: DPRunner CHAIN.xml [--plugins DIR] [--meta KEY=VALUE]... [--out DIR] [INPUT...]");
+                Console.Error.WriteLine("usage: DPRunner CHAIN.xml [--plugins DIR] [--meta KEY=VALUE]... [--volume PATH] [--out DIR] [INPUT...]");
                 return 2;
             }
             Logger.ConfigureConsole(LogLevel.Info);
             Directory.CreateDirectory(outDir);
+            IDPDataObject volume = null;
+            if (volumePath != null)
+            {
+                try
+                {
+                    volume = LoadVolume(volumePath);
+                }
+                catch (Exception exc)
+                {
+                    Console.Error.WriteLine("Error: {0}", exc.Message);
+                }
+                if (volume == null)
+                {
+                    Console.Error.WriteLine("Error: could not load a volume from {0}", volumePath);
+                    return 1;
+                }
+            }
 
             var manager = new DPManager(false, true);
             manager.ChainBuilder.CatalogPath = plugins;
@@ -88,6 +109,8 @@ namespace DPRunner
             step.WaitOne();
             if (!error)
             {
+                if (volume != null)
+                    manager.ProcessDataObject(volume);
                 foreach (var input in inputs)
                 {
                     Console.WriteLine("Input: {0}", input);
@@ -101,6 +124,27 @@ namespace DPRunner
             manager.Release();
             released.Wait();
             return error ? 1 : 0;
+        }
+
+        /// <summary>
+        /// Loads a volume as the QA program does: a folder through DATReader, a SIM file through
+        /// SIMReader.GetVolume (ushort for slices of bit depth 12, float for 16).
+        /// </summary>
+        private static IDPDataObject LoadVolume(string path)
+        {
+            IVolume volume;
+            if (Directory.Exists(path))
+                volume = new DATReader(ref path).Volume;
+            else
+            {
+                int bitDepth = new SIMReader(File.ReadAllBytes(path)).GetPart(0).BitDepth;
+                volume = bitDepth == 12 ? SIMReader.GetVolume<ushort>(path, null)
+                    : bitDepth == 16 ? (IVolume)SIMReader.GetVolume<float>(path, null) : null;
+            }
+            if (volume != null)
+                Console.WriteLine("Volume: {0} ({1}x{2}x{3} voxels of {4}x{5}x{6} mm)", path, volume.VolSizeX, volume.VolSizeY, volume.VolSizeZ,
+                    volume.VoxelSizeX, volume.VoxelSizeY, volume.VoxelSizeZ);
+            return volume;
         }
     }
 }

@@ -786,6 +786,7 @@ namespace SimpleTestLib
             }
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private int ProcessImage(IAjatFrame<ushort> ajatFrame)
         {
             // Byte length of the frame: a 1000 x 1000 frame of ushort is 2,000,000 bytes, so seven

@@ -37,7 +37,7 @@ namespace Evvovik.DataProcessing.Tools.DATHandler
             {
                 // Only the last path segment is tested: it must contain "vol" and must not contain
                 // "rep". The search is recursive, so nested folders qualify too.
-                if (subDir.Split('\\').Last().Contains("vol") && !subDir.Split('\\').Last().Contains("rep"))
+                if (subDir.Split('\\', '/').Last().Contains("vol") && !subDir.Split('\\', '/').Last().Contains("rep"))
                 {
                     _inPath = subDir;
                     nrOfPath++;
