@@ -111,8 +111,8 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
 
             // The Dev list always lives in the container root, while the NetApi list may sit in
             // the raw subfolder, so the two are read from different folders.
-            _netAPIFiles = ReadFileList(NetAPIPath + @"\FileList_NetApi.xml");
-            _devFiles = ReadFileList(basepath + @"\FileList_Dev.xml");
+            _netAPIFiles = ReadFileList(Path.Combine(NetAPIPath, "FileList_NetApi.xml"));
+            _devFiles = ReadFileList(Path.Combine(basepath, "FileList_Dev.xml"));
 
             string[] imageBegins = FileEntry.GetFilesByType(_netAPIFiles, (int)P2K_EO_FILE_TYPE.P2K_EO_FT_EO_X_RAY, NetAPIPath);
             string[] imageEnds = FileEntry.GetFilesByType(_netAPIFiles, (int)P2K_EO_FILE_TYPE.P2K_EO_FT_IMAGE_END, NetAPIPath);
