@@ -4,7 +4,6 @@ using Evvovik.DataProcessing.Tools.DataLibManaged;
 using Evvovik.DataProcessing.Base.DataTypes;
 using Evvovik.DataProcessing.Base.Definitions;
 using Evvovik.DataProcessing.Tools.FFPAjatWrapper.Interop;
-using Evvovik.DataProcessing.Base.Definitions.Helper;
 
 namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper
 {

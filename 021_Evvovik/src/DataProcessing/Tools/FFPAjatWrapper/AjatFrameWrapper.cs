@@ -1,13 +1,12 @@
 using System;
 using Evvovik.DataProcessing.Tools.DataLibManaged;
 using Evvovik.DataProcessing.Base.Definitions;
-using Evvovik.DataProcessing.Base.Definitions.Helper;
 using System.Runtime.ExceptionServices;
 using Evvovik.DataProcessing.Base.DataTypes;
 
 namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper
 {
-  public class AjatFrameWrapper : IDisposable
+  public partial class AjatFrameWrapper : IDisposable
   {
     FrameHandle m_AjatFrameNative;
     IAjatFrame<UInt16> m_AjatFrameManaged;

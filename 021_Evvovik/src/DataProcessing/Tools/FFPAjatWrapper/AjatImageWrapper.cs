@@ -7,7 +7,7 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
     using Evvovik.DataProcessing.Base.DataTypes;
     using Evvovik.DataProcessing.Tools.DataLibManaged;
     
-    public class AjatImageWrapper : IDisposable {
+    public partial class AjatImageWrapper : IDisposable {
         
         private readonly AjatImageNativeHandle m_AjatImageNative;
         
@@ -34,7 +34,7 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
             if ((((GCHandleWrapper*)(this.m_imagehandleWrapper)) 
                         != null)) {
                 // The handle is freed only while it still has a target.
-                if ((NativeMethods.GetHandleTarget(GCHandleWrapperHandle.op_MemberSelection(this.m_imagehandleWrapper)) != null)) {
+                if ((NativeMethods.GetHandleTarget(GCHandleWrapperHandle.MemberSelection(this.m_imagehandleWrapper)) != null)) {
                     this.AjatImageWrapperFreeImageData();
                 }
             }
@@ -51,7 +51,7 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
         private unsafe void AjatImageWrapperFreeImageData() {
             if ((((GCHandleWrapper*)(this.m_imagehandleWrapper)) 
                         != null)) {
-                NativeMethods.FreeHandle(GCHandleWrapperHandle.op_MemberSelection(this.m_imagehandleWrapper));
+                NativeMethods.FreeHandle(GCHandleWrapperHandle.MemberSelection(this.m_imagehandleWrapper));
                 this.m_imagehandleWrapper.Destroy();
             }
         }

@@ -5,7 +5,7 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
     using Evvovik;
     using Evvovik.DataProcessing.Tools.FFPAjatWrapper.Interop;
     
-    public class AjatMonitoringAsyncStatusWrapper : IDisposable {
+    public partial class AjatMonitoringAsyncStatusWrapper : IDisposable {
         
         private readonly AjatAsyncStatusHandle m_AjatAsyncStatus;
         

@@ -4,7 +4,7 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
     using System.Runtime.InteropServices;
     using Evvovik;
     
-    public class AjatReconstructionWrapper : IDisposable {
+    public partial class AjatReconstructionWrapper : IDisposable {
         
         private readonly AjatReconstructorHandle m_AjatReconstructor;
         

@@ -4,11 +4,10 @@ using Evvovik.DataProcessing.Base.DataTypes;
 using Evvovik.DataProcessing.Base.Definitions;
 using Evvovik.DataProcessing.Tools.FFPAjatWrapper.Interop;
 using System.Runtime.ExceptionServices;
-using Evvovik.DataProcessing.Base.Definitions.Helper;
 
 namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper
 {
-  public class AjatSensorDataWrapper : IDisposable
+  public partial class AjatSensorDataWrapper : IDisposable
   {
     SensorHandle m_AjatSensor;
     FFPAjatWrapperSensorParams m_FFPAjatWrapperSensorData = new FFPAjatWrapperSensorParams();
