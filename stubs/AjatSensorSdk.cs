@@ -203,18 +203,6 @@ namespace Evvovik
             return Ok;
         }
 
-        public static void AJAT_DataSetFree(AjatDataSet* dataSet)
-        {
-            if (dataSet == null)
-                return;
-            if (dataSet->Frames != null)
-            {
-                FreeMemory((long)dataSet->Frames->Pixels);
-                *dataSet->Frames = default(std.DataSetFrameBuffer);
-            }
-            *dataSet = default(AjatDataSet);
-        }
-
         /// <summary>Copies the pixels of one image into another of the same size.</summary>
         public static TCCS_ReturnCode AJAT_ImageCopy(AjatImage* source, AjatImage* target)
         {

@@ -22,7 +22,14 @@ namespace Evvovik
     internal unsafe partial class DataSetFrameBufferHandle
     {
         public void Attach(std.DataSetFrameBuffer* p) { if (p != _ptr) Destroy(); _ptr = p; }
-        public void Destroy() { NativeMethods.Free(ref _ptr); }
+
+        /// <summary>Frees the frame pixels with the buffer.</summary>
+        public void Destroy()
+        {
+            if (_ptr != null)
+                NativeMethods.FreeMemory((long)_ptr->Pixels);
+            NativeMethods.Free(ref _ptr);
+        }
     }
 
     internal unsafe partial class SensorHandle

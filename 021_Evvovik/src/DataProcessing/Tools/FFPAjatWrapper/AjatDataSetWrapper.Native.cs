@@ -47,7 +47,6 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper
 
     private unsafe void FreeDataSet()
     {
-      NativeMethods.AJAT_DataSetFree(m_AjatDataSet);
       m_AjatDataSetFrameBuffer?.Destroy();
       m_AjatDataSetSensor?.Destroy();
       m_AjatDataSet.Destroy();
