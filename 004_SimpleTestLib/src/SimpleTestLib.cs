@@ -336,6 +336,7 @@ namespace SimpleTestLib
             if (GetMetaData<int>("totalcount", 0, -1) == -1)
             {
                 SetMetaData("totalcount", image.Total, false);
+                SetMetaData("xrayimagecount", image.Total, false);
 
                 if (image.Index < 0)
                 {

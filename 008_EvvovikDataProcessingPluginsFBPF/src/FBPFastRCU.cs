@@ -240,6 +240,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPFastRCU
                 int radWidth = GetMetaData(wkey, image1.GetMetaDataIndex(wkey), image1.Roi.Width);
                 var projMatrix = await this.GetProjectionMatrixStorageAsync(GetCancellationToken());
                 _rotCenter = this.GetRotationCenter(projMatrix, radWidth, image1.Height);
+                _fbpFastRCUWrapper.SetProjectionMatrices(projMatrix);
 
 
                 // The rotation centre is passed to the wrapper before the null check, so the

@@ -19,7 +19,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPFastRCU
             BufferSize = 40;
             BlockSizeX = 256;
             BlockSizeY = 128;
-            this.ProcessingMode = FBPFastRCU.ProcessingMode.GPU_AMP;
+            this.ProcessingMode = ProcessingMode.GPU_AMP;
             InterpolationMode = InterpolationMode.Linear;
             NormalizeToNumProjections = false;
         }

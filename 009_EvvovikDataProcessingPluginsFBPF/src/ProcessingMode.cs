@@ -7,6 +7,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPFastRCU
     {
         CPU = 1,
         GPU_AMP = 2,
-        GPU_OPENCL = 3
+        GPU_OPENCL = 3,
+        Baseline = 4
     }
 }

@@ -1,7 +1,7 @@
 using System;
 namespace Evvovik.DataProcessing.Plugins.FBPFastRCU
 {
-    public class FBPFastRCUWrapper : IDisposable
+    public partial class FBPFastRCUWrapper : IDisposable
     {
         /// <summary>
         /// FBPFastRCU Native interface
