@@ -57,7 +57,14 @@ namespace Evvovik.DataProcessing.Tests
                 f + ";" + string.Join(";", Enumerable.Range(1, 12).Select(v => (f * 100 + v).ToString()))));
             var run = new ChainRun($@"<Chain><Component Name='r' Type='SimpleTestLib.ProjectionRawReader'><Params>
                 <Width>4</Width><Height>2</Height><MatrixFilePath>{matrixFile}</MatrixFilePath><StartFrame>1</StartFrame><LastFrame>3</LastFrame>
-                </Params></Component></Chain>").Run(Raw(4, 2, 0), Raw(4, 2, 1), Raw(4, 2, 2));
+                </Params></Component></Chain>");
+            // One frame at a time: frames arriving together may share an index (see the reader).
+            for (int i = 0; i < 3; i++)
+            {
+                run.Manager.ProcessDataPackage(Raw(4, 2, i), Server.DPManager.PackageType.InputV1, null);
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => run.Results.Count == i + 1, 5000));
+            }
+            run.Run();
 
             var frames = run.Results.Select(r => Assert.IsType<BasicPANFrame<ushort>>(r.DataObject)).OrderBy(f => f.Index).ToList();
             Assert.Equal(new[] { 0, 1, 2 }, frames.Select(f => f.Index));
