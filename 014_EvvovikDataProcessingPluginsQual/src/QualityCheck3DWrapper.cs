@@ -29,12 +29,12 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D.Wrapper
         }
 
         /// <summary>
-        /// Contrast scale of two reference materials: (mu1 - mu2) / (CT1 - CT2), mu the linear
+        /// Contrast scale of two reference materials: |mu1 - mu2| / |CT1 - CT2|, mu the linear
         /// attenuation coefficients, CT the mean CT numbers in their ROIs.
         /// </summary>
         public float ContrastScale(IImage<float> slice, QualityCheck3DROI roi1, float mu1, QualityCheck3DROI roi2, float mu2)
         {
-            return (float)((mu1 - mu2) / ((double)Mean(slice, roi1) - Mean(slice, roi2)));
+            return (float)(Math.Abs(mu1 - mu2) / Math.Abs((double)Mean(slice, roi1) - Mean(slice, roi2)));
         }
 
         /// <summary>

@@ -74,6 +74,7 @@ namespace Evvovik.DataProcessing.Tests
             var slices = run.Results.Select(r => r.DataObject).OfType<IVolumeSlice<float>>().ToDictionary(s => s.Orientation);
             var sagittal = slices[VolumeSliceOrientation.Sagittal];
             var original = (IVolumeSlice<float>)ImageGenericConverter.ConvertImage<ushort, float>(volume.GetSlice(4, VolumeSliceOrientation.Sagittal));
+            Assert.StartsWith("BasicVolumeSliceImage_", run.Results.Single(r => r.DataObject == sagittal).UID);
             Assert.Equal((64, 64), (sagittal.Width, sagittal.Height));
             Assert.Equal(original.Data[63 * 64 + 20], sagittal.Data[20]); // flipped up-down
             Assert.Equal(original.Data.Max(), sagittal.Data[(63 - 36) * 64 + 43]); // outline of ContrastROI2 (11, 3.5 mm)
@@ -93,7 +94,7 @@ namespace Evvovik.DataProcessing.Tests
             var record = XmlHelper<QualityCheckEvvovik3DRecoResultFDA>.DeserializeFromBlob(xml);
             Assert.Equal(21425, record.ProjImageQualityParam.Value);
             Assert.InRange(record.MeanRefMaterial1Param.Value.Value, 1055, 1075);
-            Assert.Equal((Mu1 - Mu2) / (1065 - 859), record.ContrastScaleQualityParam.Value.Value, 0.00002);
+            Assert.Equal((Mu2 - Mu1) / (1065 - 859), record.ContrastScaleQualityParam.Value.Value, 0.00002);
             Assert.InRange(record.NoiseQualityParam.Value.Value, 0.5, 5);
             Assert.True(record.MTF10QualityParam.Value > record.MTF50QualityParam.Value && record.MTF50QualityParam.Value > 0);
 
@@ -170,7 +171,7 @@ namespace Evvovik.DataProcessing.Tests
             p.MTF10QualityParam.Value = 1.7f;
             p.MTF50QualityParam.Value = 0.69f;
             p.SNRQualityParam.Value = 50.01f;
-            p.ContrastScaleQualityParam.Value = -0.00031368f;
+            p.ContrastScaleQualityParam.Value = 0.00031368f;
 
             var record = XmlHelper<QualityCheckEvvovik3DRecoResultFDA>.DeserializeFromBlob(
                 XmlHelper<QualityCheckEvvovik3DRecoResultFDA>.SerializeToUtf8Blob(p.ConvertToQualityCheckEvvovik3DRecoResultFDA(), true));
@@ -178,7 +179,7 @@ namespace Evvovik.DataProcessing.Tests
             Assert.Equal((1.7, true), (record.MTF10QualityParam.Value.Value, record.MTF10QualityParam.Passed.Value));
             Assert.False(record.MTF50QualityParam.Passed);
             Assert.False(record.SNRQualityParam.Passed);
-            Assert.Equal((-0.000314, true), (record.ContrastScaleQualityParam.Value.Value, record.ContrastScaleQualityParam.Passed.Value));
+            Assert.Equal((0.000314, true), (record.ContrastScaleQualityParam.Value.Value, record.ContrastScaleQualityParam.Passed.Value));
             Assert.Equal((-1, false), (record.NoiseQualityParam.Value.Value, record.NoiseQualityParam.Passed.Value));
         }
     }

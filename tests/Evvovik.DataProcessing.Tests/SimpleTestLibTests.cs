@@ -28,6 +28,7 @@ namespace Evvovik.DataProcessing.Tests
         public void SimpleRawReaderAndWriter_GiveThePixelBytesBack()
         {
             var inputs = new[] { Raw(8, 4, 1), Raw(8, 4, 2) };
+            inputs[0][0] = (byte)'<'; // raw pixels, not an XML document
             var run = new ChainRun(@"<Chain>
                 <Component Name='reader' Type='SimpleTestLib.SimpleRawReader' Next='writer'><Params><Width>8</Width><Height>4</Height></Params></Component>
                 <Component Name='writer' Type='SimpleTestLib.SimpleRawWriter'/></Chain>").Run(inputs);
@@ -35,6 +36,7 @@ namespace Evvovik.DataProcessing.Tests
             Assert.Empty(run.Errors);
             Assert.Equal(2, run.Results.Count);
             Assert.All(inputs, input => Assert.Contains(run.Results, r => r.DataBytes.SequenceEqual(input)));
+            Assert.All(run.Results, r => Assert.Matches(@"^Byte\[\]_\d{4}\.raw$", r.UID));
         }
 
         [Fact]

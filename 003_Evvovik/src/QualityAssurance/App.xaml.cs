@@ -177,7 +177,7 @@ namespace QualityAssurance
 
             LogManager.Configuration.LoggingRules.Add(new LoggingRule("*", NLog.LogLevel.Trace, fileTarget));
 
-            LogManager.Configuration.Reload();
+            LogManager.Configuration = LogManager.Configuration.Reload();
         }
     }
 }

@@ -251,22 +251,19 @@ namespace Evvovik.DataProcessing.Server.DPManager
 
         void IDPComponentHost.OnOutput(BasicDPComponent component, object dataObject)
         {
-            var blob = dataObject as byte[] ?? (dataObject as BasicResult<byte[]>)?.Data;
-            byte[] bytes;
-            string name;
-            if (blob != null && blob.Length > 0 && (blob[0] == '<' || (blob.Length > 3 && blob[3] == '<')))
+            var record = (dataObject as BasicResult<byte[]>)?.Data;
+            if (record != null && record.Length > 0 && (record[0] == '<' || (record.Length > 3 && record[3] == '<')))
             {
-                name = "XMLDocument";
-                bytes = blob;
+                PublishResult("XMLDocument", dataObject, record, ".xml");
+                return;
             }
-            else
-            {
-                var typeName = dataObject.GetType().Name;
-                name = typeName.Contains('`') ? typeName.Substring(0, typeName.IndexOf('`')) : typeName;
-                bytes = blob ?? (dataObject as IDPDataObject)?.GetDataAsByteArray()
-                    ?? System.Text.Encoding.UTF8.GetBytes(dataObject.ToString());
-            }
-            PublishResult(name, dataObject, bytes, blob != null && name == "XMLDocument" ? ".xml" : ".raw");
+            var typeName = dataObject.GetType().Name;
+            var name = typeName.Contains('`') ? typeName.Substring(0, typeName.IndexOf('`')) : typeName;
+            if (dataObject is IGenericImage && !name.Contains("Image"))
+                name += "Image";
+            var bytes = dataObject as byte[] ?? record ?? (dataObject as IDPDataObject)?.GetDataAsByteArray()
+                ?? System.Text.Encoding.UTF8.GetBytes(dataObject.ToString());
+            PublishResult(name, dataObject, bytes, ".raw");
         }
 
         void IDPComponentHost.OnDataAvailable(BasicDPComponent component, byte[] data, DataObjectResultType type)
