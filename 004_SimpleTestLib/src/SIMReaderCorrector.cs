@@ -68,6 +68,7 @@ namespace SimpleTestLib
     {
       // Clearing lets the same instance collect a fresh run.
       _corrRawImages.Clear();
+      OnReleased();
     }
 
     protected override void TaskComplete(IGenericImage[] argument)

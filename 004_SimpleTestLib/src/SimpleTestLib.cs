@@ -275,6 +275,7 @@ namespace SimpleTestLib
     {
         private int _finishedProjections;
         private int _totalProjections;
+        private readonly object _totalLock = new object();
 
         public override void Initialize(string name, XElement xmlConfig,
             DPMetaDataStorage globalMetaData)
@@ -316,13 +317,13 @@ namespace SimpleTestLib
 
         protected override void TaskComplete(IMGImage argument)
         {
-            // Incremented atomically because tasks can finish concurrently. The log and progress
-            // calls below read the counter without a lock.
-            Interlocked.Increment(ref _finishedProjections);
+            // Incremented atomically because tasks can finish concurrently; the log and progress
+            // calls below use the count this increment gave.
+            var finishedProjections = Interlocked.Increment(ref _finishedProjections);
 
             ForwardDataObject(argument);
-            Logger.Debug("Taskcomplete {0}/{1}" , _finishedProjections, _totalProjections);
-            OnProgress(_finishedProjections, _totalProjections);
+            Logger.Debug("Taskcomplete {0}/{1}" , finishedProjections, _totalProjections);
+            OnProgress(finishedProjections, _totalProjections);
         }
 
         private IMGImage ReadImage(byte[] data)
@@ -332,27 +333,31 @@ namespace SimpleTestLib
             image.LoadImage();
 
             // A stored value of -1 means "not yet set". Only the first image to reach this point
-            // records totalcount and fixes _totalProjections.
-            if (GetMetaData<int>("totalcount", 0, -1) == -1)
+            // records totalcount and fixes _totalProjections, and likewise BitDepth; the lock keeps
+            // images read at once from doing so twice.
+            lock (_totalLock)
             {
-                SetMetaData("totalcount", image.Total, false);
-                SetMetaData("xrayimagecount", image.Total, false);
+                if (GetMetaData<int>("totalcount", 0, -1) == -1)
+                {
+                    SetMetaData("totalcount", image.Total, false);
+                    SetMetaData("xrayimagecount", image.Total, false);
 
-                if (image.Index < 0)
-                {
-                    // Issue for files that starts with negative id, in this case while loading an offset is added
-                    // But in order to handle the overall fdk we only need the public total value.
-                    _totalProjections = image.Total - image.Index;
+                    if (image.Index < 0)
+                    {
+                        // Issue for files that starts with negative id, in this case while loading an offset is added
+                        // But in order to handle the overall fdk we only need the public total value.
+                        _totalProjections = image.Total - image.Index;
+                    }
+                    else
+                    {
+                        _totalProjections = image.Total;
+                    }
+                    // Changing the projectioncount or removing it while projections are arriving will result in an error
                 }
-                else
+                if (GetMetaData<int>("BitDepth", 0, -1) == -1)
                 {
-                    _totalProjections = image.Total;
+                    SetMetaData("BitDepth", image.BitDepth, false);
                 }
-                // Changing the projectioncount or removing it while projections are arriving will result in an error
-            }
-            if (GetMetaData<int>("BitDepth", 0, -1) == -1)
-            {
-                SetMetaData("BitDepth", image.BitDepth, false);
             }
 
             // When the file reports no total, progress uses a fixed total of 2048, and each image
@@ -570,11 +575,10 @@ namespace SimpleTestLib
 
             //create projection image
             var image = new BasicPANFrame<ushort>(width, height, data16);
-            // The index is read and then incremented as two separate steps, so two tasks running
-            // at once can be given the same index. Frames are numbered in the order tasks run, not
-            // in the order they arrived.
-            image.Index = _index;
-            Interlocked.Increment(ref _index);
+            // The index is taken and incremented in one atomic step, so tasks running at once get
+            // distinct indices. Frames are numbered in the order tasks run, not in the order they
+            // arrived.
+            image.Index = Interlocked.Increment(ref _index) - 1;
 
             //assign the projection matrix
             if (image.Index < _projMatrices.Count)
@@ -739,11 +743,11 @@ namespace SimpleTestLib
 
         protected override void TaskComplete(int argument)
         {
-            _cnt++;
+            var cnt = Interlocked.Increment(ref _cnt);
 
             // Progress is measured against a fixed total of 5000 frames, whatever actually
             // arrives.
-            OnProgress(_cnt, 5000);
+            OnProgress(cnt, 5000);
         }
 
         protected override void FinishProcessing()
@@ -813,6 +817,8 @@ namespace SimpleTestLib
 
         private void PassChunk()
         {
+            // Only the filled part of the chunk is passed on.
+            Array.Resize(ref _chunk, _chunkIndex);
             OnDataAvailable(_chunk, DataObjectResultType.IAjatFrame);
         }
 

@@ -56,6 +56,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPFastRCU
         {
             _volume?.Clean();
             _volume = null;
+            SetMemoryPressure(0);
 
             MiscStaticTools.SafeDispose(ref _fbpFastRCUWrapper);
 

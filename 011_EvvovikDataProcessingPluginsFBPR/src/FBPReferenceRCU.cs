@@ -106,6 +106,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPReferenceRCU {
                 _volume.Clean();
                 _volume = null;
             }
+            SetMemoryPressure(0);
 
             // Released after the volume, because the wrapper still holds the native slices that
             // the volume was filled from.
@@ -517,11 +518,11 @@ namespace Evvovik.DataProcessing.Plugins.FBPReferenceRCU {
         protected override void TaskComplete(int argument)
         {
             // Interlocked is used because back-projection tasks can complete on several threads at
-            // the same time.
-            Interlocked.Increment(ref _finishedProjections);
+            // the same time; each task reports the count its own increment gave.
+            var finishedProjections = Interlocked.Increment(ref _finishedProjections);
 
             Logger.Debug("Processed projection {0}", argument);
-            OnProgress(_finishedProjections, _xRayImages);
+            OnProgress(finishedProjections, _xRayImages);
         }
 
         /// <summary>

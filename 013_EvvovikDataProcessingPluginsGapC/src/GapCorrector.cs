@@ -119,12 +119,12 @@ namespace Evvovik.DataProcessing.Plugins.GapCorrector
 
         protected override void TaskComplete(IGenericImage argument)
         {
-            // Increments with Interlocked because TaskComplete can run from several tasks at once.
-            // The logged index is zero-based.
-            Interlocked.Increment(ref _counter);
-            Logger.Debug("Sending Frame {0} to next components", _counter-1);
+            // Increments with Interlocked because TaskComplete can run from several tasks at once;
+            // each task uses the count its own increment gave. The logged index is zero-based.
+            var counter = Interlocked.Increment(ref _counter);
+            Logger.Debug("Sending Frame {0} to next components", counter-1);
             ForwardDataObject(argument);
-            OnProgress(_counter, _totalcount);
+            OnProgress(counter, _totalcount);
         }
 
         protected override void OnDataCompleted()

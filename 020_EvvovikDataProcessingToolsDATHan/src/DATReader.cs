@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -110,9 +111,9 @@ namespace Evvovik.DataProcessing.Tools.DATHandler
                         _volSizeY = int.Parse(lP.Element("VolSizeY").Value);
                         _volSizeZ = int.Parse(lP.Element("VolSizeZ").Value);
 
-                        _voxelSizeX = float.Parse(lP.Element("VoxelSizeX").Value);
-                        _voxelSizeY = float.Parse(lP.Element("VoxelSizeY").Value);
-                        _voxelSizeZ = float.Parse(lP.Element("VoxelSizeZ").Value);
+                        _voxelSizeX = float.Parse(lP.Element("VoxelSizeX").Value, CultureInfo.InvariantCulture);
+                        _voxelSizeY = float.Parse(lP.Element("VoxelSizeY").Value, CultureInfo.InvariantCulture);
+                        _voxelSizeZ = float.Parse(lP.Element("VoxelSizeZ").Value, CultureInfo.InvariantCulture);
                     }
 
                     // When no .xml file is found, _volume stays null, and the first .dat file then
@@ -135,6 +136,7 @@ namespace Evvovik.DataProcessing.Tools.DATHandler
                 if (fi.FullName.Contains(".dat"))
                 {
                     var sliceIdx = -1;
+                    var partIdx = -1;
 
                     try
                     {
@@ -142,10 +144,10 @@ namespace Evvovik.DataProcessing.Tools.DATHandler
                         {
                             // The first underscore-separated part of exactly three characters that
                             // parses as an integer gives the slice index; if none matches,
-                            // sliceIdx stays -1, since a failed TryParse writes 0 only while that
-                            // part is tested.
-                            if (strPart.Split('_').Any(subPart => subPart.Length == 3 && int.TryParse(subPart, out sliceIdx)))
+                            // sliceIdx stays -1 and the file fails to load below.
+                            if (strPart.Split('_').Any(subPart => subPart.Length == 3 && int.TryParse(subPart, out partIdx)))
                             {
+                                sliceIdx = partIdx;
                                 break;
                             }
                         }

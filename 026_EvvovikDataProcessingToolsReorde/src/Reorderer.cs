@@ -40,20 +40,23 @@ namespace Evvovik.DataProcessing.Tools.Reorderer
     {
       int index = GetIndex(value);
 
-      if(index < _lastIndex)
+      lock(Lock)
       {
-        _logger.Warn(string.Format("Value {0} must be >= last index = {1}, dropping object", index, _lastIndex));
-      }
-      else
-      {
-        // A second item with an index already waiting makes SortedDictionary.Add throw
-        // ArgumentException.
-        _queue.Add(index, value);
-      }
+        if(index < _lastIndex)
+        {
+          _logger.Warn(string.Format("Value {0} must be >= last index = {1}, dropping object", index, _lastIndex));
+        }
+        else
+        {
+          // A second item with an index already waiting makes SortedDictionary.Add throw
+          // ArgumentException.
+          _queue.Add(index, value);
+        }
 
-      // Only the expected index can unblock the queue; any later index just waits for its
-      // predecessors.
-      if(index == _lastIndex) Dequeue();
+        // Only the expected index can unblock the queue; any later index just waits for its
+        // predecessors.
+        if(index == _lastIndex) Dequeue();
+      }
     }
 
     public int Count()
@@ -70,21 +73,24 @@ namespace Evvovik.DataProcessing.Tools.Reorderer
         {
           blockRead = true;
         }
-      }
 
-      while(_queue.Any() & blockRead)
-      {
-        KeyValuePair<int, T> item = _queue.First();
-        // Jumps past gaps, so flushing with keys 5 and 8 waiting releases 5, then 8.
-        _lastIndex = item.Key;
-        Dequeue();
+        while(_queue.Any() & blockRead)
+        {
+          KeyValuePair<int, T> item = _queue.First();
+          // Jumps past gaps, so flushing with keys 5 and 8 waiting releases 5, then 8.
+          _lastIndex = item.Key;
+          Dequeue();
+        }
       }
     }
 
     public void Reset()
     {
-      _queue.Clear();
-      _lastIndex = _startIndex;
+      lock(Lock)
+      {
+        _queue.Clear();
+        _lastIndex = _startIndex;
+      }
     }
 
     private void Dequeue()

@@ -94,10 +94,10 @@ namespace Evvovik.DataProcessing.Tests
                 <Component Name='sink' Type='SimpleTestLib.SimpleChunkDataSink'/></Chain>").Run(sim);
 
             Assert.Empty(run.Errors);
-            Assert.Equal(new[] { 15000000, 15000000 }, run.Results.Select(r => r.DataBytes.Length));
-            var framesPerChunk = run.Results.Select(r => Enumerable.Range(0, 15)
-                .Select(f => BitConverter.ToUInt16(r.DataBytes, f * 1000000 + 2))
-                .TakeWhile(first => first != 0).Select(first => (first - 1) / 1000).ToList()).OrderByDescending(c => c.Count).ToList();
+            // the last chunk is passed on as far as it is filled, without zero padding
+            Assert.Equal(new[] { 15000000, 5000000 }, run.Results.Select(r => r.DataBytes.Length));
+            var framesPerChunk = run.Results.Select(r => Enumerable.Range(0, r.DataBytes.Length / 1000000)
+                .Select(f => (BitConverter.ToUInt16(r.DataBytes, f * 1000000 + 2) - 1) / 1000).ToList()).ToList();
             Assert.Equal(new[] { 15, 5 }, framesPerChunk.Select(c => c.Count));
             Assert.Equal(Enumerable.Range(0, 20), framesPerChunk.SelectMany(c => c).OrderBy(i => i));
         }
@@ -145,11 +145,26 @@ namespace Evvovik.DataProcessing.Tests
             File.WriteAllBytes(Path.Combine(vol, "img_000.dat"), SimpleTestLibTests.Raw(3, 2, 1));
 
             string path = root;
-            var volume = new DATReader(ref path).Volume;
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE"); // decimal comma
+            BasicVolume<ushort> volume;
+            try
+            {
+                volume = new DATReader(ref path).Volume;
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.Equal(vol, path);
             Assert.Equal((3, 2, 2, 0.2f, 0.3f, 0.4f), (volume.VolSizeX, volume.VolSizeY, volume.VolSizeZ, volume.VoxelSizeX, volume.VoxelSizeY, volume.VoxelSizeZ));
             Assert.Equal(SimpleTestLibTests.Raw(3, 2, 1).Concat(SimpleTestLibTests.Raw(3, 2, 2)), volume.GetDataAsByteArray());
+
+            // a .dat file without a three-digit number names no slice: the load fails, slice 0 is not overwritten
+            File.WriteAllBytes(Path.Combine(vol, "img_abc.dat"), SimpleTestLibTests.Raw(3, 2, 9));
+            path = root;
+            Assert.Contains("img_abc.dat", Assert.ThrowsAny<Exception>(() => new DATReader(ref path).Volume).Message);
         }
     }
 }

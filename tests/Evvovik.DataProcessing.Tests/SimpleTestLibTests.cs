@@ -57,10 +57,11 @@ namespace Evvovik.DataProcessing.Tests
             var matrixFile = Path.GetTempFileName();
             File.WriteAllLines(matrixFile, Enumerable.Range(0, 3).Select(f =>
                 f + ";" + string.Join(";", Enumerable.Range(1, 12).Select(v => (f * 100 + v).ToString()))));
-            var run = new ChainRun($@"<Chain><Component Name='r' Type='SimpleTestLib.ProjectionRawReader'><Params>
+            var chain = $@"<Chain><Component Name='r' Type='SimpleTestLib.ProjectionRawReader'><Params>
                 <Width>4</Width><Height>2</Height><MatrixFilePath>{matrixFile}</MatrixFilePath><StartFrame>1</StartFrame><LastFrame>3</LastFrame>
-                </Params></Component></Chain>");
-            // One frame at a time: frames arriving together may share an index (see the reader).
+                </Params></Component></Chain>";
+            var run = new ChainRun(chain);
+            // One frame at a time: frames are numbered in the order they are read.
             for (int i = 0; i < 3; i++)
             {
                 run.Manager.ProcessDataPackage(Raw(4, 2, i), Server.DPManager.PackageType.InputV1, null);
@@ -73,6 +74,10 @@ namespace Evvovik.DataProcessing.Tests
             Assert.Equal(101, frames[0].ProjMat.At(0, 0));
             Assert.Equal(212, frames[1].ProjMat.At(2, 3));
             Assert.Same(frames[1].ProjMat, frames[2].ProjMat);
+
+            // frames read at once still get an index each
+            var together = new ChainRun(chain).Run(Enumerable.Range(0, 100000).Select(i => (object)Raw(4, 2, i)).ToArray());
+            Assert.Equal(Enumerable.Range(0, 100000), together.Results.Select(r => ((IGenericImage)r.DataObject).Index).OrderBy(i => i));
         }
 
         [Fact]
@@ -146,6 +151,14 @@ namespace Evvovik.DataProcessing.Tests
             var run = new ChainRun("<Chain><Component Name='f' Type='SimpleTestLib.ForwarderCorrector'/></Chain>").Run(images);
 
             Assert.Equal(new[] { 0, 1, 2, 3 }, run.Results.Select(r => ((IGenericImage)r.DataObject).Index));
+
+            // added from many threads at once, each index still comes out once and in order
+            var released = new System.Collections.Generic.List<int>();
+            var reorderer = new Tools.Reorderer.Reorderer<int>(i => i);
+            reorderer.Dequeued += released.Add;
+            System.Threading.Tasks.Parallel.For(0, 8, t => { for (int i = t; i < 100000; i += 8) reorderer.Add(i); });
+            reorderer.ForceDequeue();
+            Assert.Equal(Enumerable.Range(0, 100000), released);
         }
     }
 }

@@ -27,6 +27,7 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
             if (this.m_bMemallocForImageData) {
                 NativeMethods.FreeMemory(*((long*)(AjatImageNativeHandle.op_MemberSelection(this.m_AjatImageNative))));
                 *((long*)(AjatImageNativeHandle.op_MemberSelection(this.m_AjatImageNative))) = 0;
+                this.m_bMemallocForImageData = false;
             }
             // InterlockedExchange takes the pointer and leaves 0, so a repeated call passes 0
             // instead of the same pointer.

@@ -274,7 +274,8 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
         private List<FileEntry> ReadFileList(string path)
         {
             XmlSerializer s = new XmlSerializer(typeof(List<FileEntry>), new XmlRootAttribute("FileList"));
-            return (List<FileEntry>)s.Deserialize(new StreamReader(path));
+            using (var reader = new StreamReader(path))
+                return (List<FileEntry>)s.Deserialize(reader);
         }
 
         /// <summary>

@@ -78,9 +78,9 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "Error Init QualityAssuranceProgram", MessageBoxButton.OK, MessageBoxImage.Error);
-                // When construction fails this only calls the close hook. The constructor then
-                // goes on, and the lines below dereference a null _QAprogram.
+                // Without the program the window cannot work, so the failure is passed on.
                 OnClosing(null);
+                throw;
             }
             this.DataContext = context;
             // OutPath is set after the log target has been created, so the log file stays in the
@@ -207,7 +207,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                     OutPath = System.IO.Path.GetTempPath();
                     OutPath += "QualityAssurance";
                 }
-                newOutpath = "\\" + DateTime.Now.ToString("yyyyMMddhhmmss");
+                newOutpath = "\\" + DateTime.Now.ToString("yyyyMMddHHmmss");
                 newOutpath = OutPath + newOutpath;
                 box_OutFolder.Document.Blocks.Clear();
                 box_OutFolder.AppendText(newOutpath);
@@ -497,9 +497,8 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
             LastPath = this._QAprogram.InputPath;
 
             // Each change of the input path gives a fresh timestamped output subfolder, such as
-            // "\20240105031522" under OutPath. "hh" is the 12-hour clock, so morning and afternoon
-            // runs at the same clock time produce the same name.
-            var newOutpath = "\\" + DateTime.Now.ToString("yyyyMMddhhmmss");
+            // "\20240105151522" under OutPath ("HH": the 24-hour clock).
+            var newOutpath = "\\" + DateTime.Now.ToString("yyyyMMddHHmmss");
             box_OutFolder.Document.Blocks.Clear();
             newOutpath = OutPath + newOutpath;
             // Setting this text raises TextChangedOutFolderEventHandler, which passes the new

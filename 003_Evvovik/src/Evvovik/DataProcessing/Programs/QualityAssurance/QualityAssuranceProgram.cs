@@ -200,7 +200,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                 }
                 else
                 {
-                    new DirectoryNotFoundException(pluginsDir);
+                    throw new DirectoryNotFoundException(pluginsDir);
                 }
             }
 
@@ -212,7 +212,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                 }
                 else
                 {
-                    new DirectoryNotFoundException(configFilesDir);
+                    throw new DirectoryNotFoundException(configFilesDir);
                 }
             }
 
@@ -677,6 +677,10 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
         /// <returns>Asynchronous task</returns>
         public async Task Run()
         {
+            // A token cancelled by Stop is replaced, so that this run starts.
+            _cts = new CancellationTokenSource();
+            _token = _cts.Token;
+
             // chain for the reconstruction from raw data
             var rcu2dChain = ReadChainFile("chainfileRCU");
             Chains = new List<Tuple<string, string>>();
@@ -710,7 +714,11 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
             Chains.Add(new Tuple<string, string>("Quality", chain));
 
             // Create a directory which is used for output if it is not existing
-            SetOutputPath(OutputPath);
+            if (SetOutputPath(OutputPath) == string.Empty)
+            {
+                ErrorOccured = true;
+                return;
+            }
 
             // start quality assessment if a proper datacontainer is given
             if (DataContainer != null)
@@ -1179,6 +1187,11 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
             // chain uses the Volume and ProjectionImage that the NewData handler stored during
             // reconstruction.
             GenerateVolume(dce, this._waitHandle, this._waitHandleReleased);
+            if (this._errorOccurred)
+            {
+                return;
+            }
+
             ProcessQualityCheck(this._waitHandle, this._waitHandleReleased);
             // The first result file found in the output folder is passed on, or null when there is
             // none. Enumeration order is not sorted, so with several result files the choice is
