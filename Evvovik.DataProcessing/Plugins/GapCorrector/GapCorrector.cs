@@ -195,11 +195,11 @@ namespace Evvovik.DataProcessing.Plugins.GapCorrector
                         }
                         else
                         {
-                            for (var ix = maskedLine.MaskedLinePixelCoordinates.IY0;
-                                ix <= maskedLine.MaskedLinePixelCoordinates.IY1;
-                                ix++)
+                            for (var row = maskedLine.MaskedLinePixelCoordinates.IY0;
+                                row <= maskedLine.MaskedLinePixelCoordinates.IY1;
+                                row++)
                             {
-                                gapPositionsRow.Add(ix);
+                                gapPositionsRow.Add(row);
                             }
                         }
                     }
@@ -219,30 +219,30 @@ namespace Evvovik.DataProcessing.Plugins.GapCorrector
                 // Gaps repeat after every hybrid. With HybridHeight 250, GapHeight 2 and
                 // FrameHeight 1260, the gaps start at 250, 502, 754, 1006 and 1258, matching the
                 // defaults.
-                var count = parm.HybridHeight;
+                var row = parm.HybridHeight;
                 gapPositionsRow.Clear();
                 // Only the gap start is checked against FrameHeight, so a last gap may run past
-                // the frame. A HybridHeight of zero or less never advances count and keeps
+                // the frame. A HybridHeight of zero or less never advances row and keeps
                 // looping.
-                while (count < parm.FrameHeight)
+                while (row < parm.FrameHeight)
                 {
                     if (adjacencyFormat)
                     {
-                        gapPositionsRow.Add(count);
+                        gapPositionsRow.Add(row);
                         gapPositionsRow.Add(parm.GapHeight);
                         // Moves past the gap in one step, because the pair form does not add one
                         // row at a time as the other branch does.
-                        count += parm.GapHeight;
+                        row += parm.GapHeight;
                     }
                     else
                     {
                         for (var i = 0; i < parm.GapHeight; i++)
                         {
-                            gapPositionsRow.Add(count);
-                            count += 1;
+                            gapPositionsRow.Add(row);
+                            row += 1;
                         }
                     }
-                    count += parm.HybridHeight;
+                    row += parm.HybridHeight;
                 }
             }
 
