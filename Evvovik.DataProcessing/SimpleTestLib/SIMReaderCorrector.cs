@@ -111,9 +111,9 @@ namespace SimpleTestLib
           float dist = (_corrRawImages[i] is IAjatFrame<ushort>) ? 497f : 524f;
           // Sensor point = focus point + dist * ray, e.g. origin (0,0,0), ray (0,0,1), dist 524
           // gives (0,0,524).
-          p[0] = (float)origin[0] + (float)dist * panFrame.RayDirection.X;
-          p[1] = (float)origin[1] + (float)dist * panFrame.RayDirection.Y;
-          p[2] = (float)origin[2] + (float)dist * panFrame.RayDirection.Z;
+          p[0] = (float)origin[0] + dist * panFrame.RayDirection.X;
+          p[1] = (float)origin[1] + dist * panFrame.RayDirection.Y;
+          p[2] = (float)origin[2] + dist * panFrame.RayDirection.Z;
           sensorPoints[panFrame.PartialImageNumber].Add(p);
         }
         SetMetaData("ProjectionMatrices", matrixList, false);

@@ -76,11 +76,11 @@ namespace SimpleTestLib
     {
       int width = _params.Width;
       int height = _params.Height;
-      ushort[] tmp = new ushort[width * height];
+      ushort[] data = new ushort[width * height];
       // Two bytes per pixel are copied, e.g. 64 x 1510 x 2 = 193,280 bytes; a shorter input makes
       // BlockCopy throw, and extra trailing bytes are ignored.
-      Buffer.BlockCopy(byteData, 0, tmp, 0, width * height * 2);
-      return new BasicProjectionImage<ushort>(width, height, tmp);
+      Buffer.BlockCopy(byteData, 0, data, 0, width * height * 2);
+      return new BasicProjectionImage<ushort>(width, height, data);
     }
 
 

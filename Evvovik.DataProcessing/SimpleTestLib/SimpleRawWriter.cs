@@ -76,9 +76,8 @@ namespace SimpleTestLib
     {
       if (dataObject is byte[])
       {
-        byte[] tmp = dataObject as byte[];
         // Byte arrays are handed to the sink unchanged.
-        OnDataAvailable(tmp, DataObjectResultType.Updated);
+        OnDataAvailable(dataObject as byte[], DataObjectResultType.Updated);
 
         // Progress is reported as 1.0 for every object, so it marks a finished object rather than
         // an overall fraction.
@@ -86,9 +85,9 @@ namespace SimpleTestLib
       }
       else if (dataObject is IImage<ushort>)
       {
-        IImage<ushort> tmp = dataObject as IImage<ushort>;
+        IImage<ushort> image = dataObject as IImage<ushort>;
         // Images are raised as their raw byte data, so sink handlers always receive byte arrays.
-        OnDataAvailable(tmp.GetDataAsByteArray(), DataObjectResultType.Updated);
+        OnDataAvailable(image.GetDataAsByteArray(), DataObjectResultType.Updated);
         OnProgress(1.0);
       }
       else

@@ -37,8 +37,8 @@ namespace SimpleTestLib
 
                 // Every object is buffered until all upstream sources report completion, and only
                 // then sent on, in arrival order. Memory grows with the whole data set.
-                foreach (var ds in _dataObjects)
-                    ForwardDataObject(ds);
+                foreach (var dataObject in _dataObjects)
+                    ForwardDataObject(dataObject);
 
                 ForwardDataComplete();
                 OnDataCompleted();
@@ -379,9 +379,9 @@ namespace SimpleTestLib
     {
         private int cnt;
 
-        public override void Initialize(string name, XElement xmlConfig, DPMetaDataStorage globalMetaDataDelegate)
+        public override void Initialize(string name, XElement xmlConfig, DPMetaDataStorage globalMetaData)
         {
-            base.Initialize(name, xmlConfig, globalMetaDataDelegate);
+            base.Initialize(name, xmlConfig, globalMetaData);
             cnt = 0;
             OnInitialized();
         }
@@ -602,14 +602,13 @@ namespace SimpleTestLib
             // The matrix file is read during Initialize, so a missing or null MatrixFilePath makes
             // Initialize throw. The deserialization fallback does not cover this.
             string[] lines = File.ReadAllLines(_params.MatrixFilePath);
-            int count = lines.Length;
                 // the lines in the matrix carrier file usually contains following info:
                 // 0: frame number, counted from the beginning of the scan. usually same as the frame number
                 // 1-3 values for camera projection along x,y,z axis,
                 // 4-6 values for pan rotation axis direction along x,y,z  
                 // 8-11 values for position of the sensor.  //if sensor is moving up, 11 is positive
 
-            var ls = new List<ProjectionMatrix>();
+            var matrices = new List<ProjectionMatrix>();
 
             // Reads lines StartFrame up to but not including LastFrame. Both default to 0, which
             // gives an empty list. LastFrame must not be greater than the number of lines in the
@@ -625,9 +624,9 @@ namespace SimpleTestLib
                 {
                     matrix[j] = float.Parse(values[j + 1], CultureInfo.InvariantCulture);
                 }
-                ls.Add(new ProjectionMatrix(matrix));
+                matrices.Add(new ProjectionMatrix(matrix));
             }
-            return ls;
+            return matrices;
         }
     }
 
@@ -658,18 +657,18 @@ namespace SimpleTestLib
         {
             base.Initialize(name, xmlConfig, globalMetaData);
 
-            var pa = base.DeserializeParams<DummyRCUParams>(xmlConfig, true);
+            var parameters = base.DeserializeParams<DummyRCUParams>(xmlConfig, true);
 
-            _volume = new BasicVolume<ushort>(pa.VolsizeX, pa.VolsizeY, pa.VolsizeZ, VolumeSliceOrientation.XY);
+            _volume = new BasicVolume<ushort>(parameters.VolsizeX, parameters.VolsizeY, parameters.VolsizeZ, VolumeSliceOrientation.XY);
 
-            if (pa.ReadFromFiles)
+            if (parameters.ReadFromFiles)
             {
                 for (int i = 0; i < _volume.VolSizeZ; i++)
                 {
                     // Slice files are named as prefix plus a three-digit index, for example prefix
                     // + "007.dat". Each file must be no longer than one slice in bytes, which is
                     // 512*512*2 = 524,288 bytes with the defaults.
-                    byte[] data = File.ReadAllBytes(string.Format("{0}{1:D3}.dat", pa.Prefix, i));
+                    byte[] data = File.ReadAllBytes(string.Format("{0}{1:D3}.dat", parameters.Prefix, i));
                     var slice = _volume.GetSlice(i);
 
                     Buffer.BlockCopy(data, 0, slice.Data, 0, data.Length);
