@@ -1,6 +1,6 @@
 // Stand-in for the extended folder browser dialog (Ionic.Utils.FolderBrowserDialogEx) with which
 // the Quality Assurance program chooses its input and output folders: the Windows Forms folder
-// dialog. Compiled into the WPF program only (003_Evvovik/QualityAssurance.csproj); the library
+// dialog. Compiled into the WPF program only (QualityAssurance/QualityAssurance.csproj); the library
 // leaves this folder out.
 using System.Windows.Forms;
 
