@@ -176,8 +176,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
         /// </summary>
         public string[] GetCalibFiles()
         {
-            string[] imageFiles = FileEntry.GetFilesByType(_devFiles, (int)P2K_EO_FILE_TYPE.P2K_EO_FT_CALIB_FILE, BasePath);
-            return imageFiles;
+            return FileEntry.GetFilesByType(_devFiles, (int)P2K_EO_FILE_TYPE.P2K_EO_FT_CALIB_FILE, BasePath);
         }
 
         /// <summary>
@@ -302,17 +301,17 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
         /// <summary>
         /// Sensor types other than the three listed show as "Unknown".
         /// </summary>
-        private string GetSensorTechnologyText(P2K_SENSOR_TYPE sensorTechnoloy)
+        private string GetSensorTechnologyText(P2K_SENSOR_TYPE sensorTechnology)
         {
-            if (sensorTechnoloy == P2K_SENSOR_TYPE.P2K_SENSOR_TYPE_CEPH)
+            if (sensorTechnology == P2K_SENSOR_TYPE.P2K_SENSOR_TYPE_CEPH)
             {
                 return "Ceph";
             }
-            else if (sensorTechnoloy == P2K_SENSOR_TYPE.P2K_SENSOR_TYPE_SLOT_FP)
+            else if (sensorTechnology == P2K_SENSOR_TYPE.P2K_SENSOR_TYPE_SLOT_FP)
             {
                 return "FP";
             }
-            else if (sensorTechnoloy == P2K_SENSOR_TYPE.P2K_SENSOR_TYPE_SLOT_DCS)
+            else if (sensorTechnology == P2K_SENSOR_TYPE.P2K_SENSOR_TYPE_SLOT_DCS)
             {
                 return "DCS";
             }
@@ -359,7 +358,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
             bool addResolution = false;
             bool addRotCenter = false;
             bool addBinning = false;
-            bool addPrognr = false;
+            bool addVolumeArea = false;
             switch (ImgBegin.Image.ProgramNr)
             {
                 case P2K_EO_FCTID_TYPE.P3D_CT_PROG_5x5_PORTRAIT_FACE:
@@ -392,7 +391,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                     break;
                 case P2K_EO_FCTID_TYPE.P3D_DIN_TestImage_APKP_DOSE_Large:
                     programDescription += "3D DIN APKP";
-                    addPrognr = true;
+                    addVolumeArea = true;
                     break;
                 case P2K_EO_FCTID_TYPE.P3D_DIN_TestImage_APKP_DOSE_Small:
                     programDescription += "3D DIN APKP Dose";
@@ -418,7 +417,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                     break;
                 case P2K_EO_FCTID_TYPE.P3D_Calib_Dia_Large:
                     programDescription += "3D Calib Dia";
-                    addPrognr = true;
+                    addVolumeArea = true;
                     break;
                 case P2K_EO_FCTID_TYPE.P3D_APKP_ADJUST:
                     programDescription += "3D APKP Evvovik";
@@ -445,7 +444,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
 
             // Only the DIN APKP and dia calibration programs name their volume area; an unlisted
             // area adds nothing.
-            if (addPrognr)
+            if (addVolumeArea)
             {
                 switch (imgBegin.Position.VolumeArea)
                 {
@@ -831,8 +830,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
             {
                 // A missing Quality element makes First() throw; that is caught and the check
                 // falls through to the AdjustResult rules.
-                string qual = doc.Descendants("Quality").First().Value;
-                return qual;
+                return doc.Descendants("Quality").First().Value;
             }
             catch (Exception)
             { }

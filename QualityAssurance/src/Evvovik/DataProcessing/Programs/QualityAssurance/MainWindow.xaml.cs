@@ -176,8 +176,8 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
             var folderBrowserEx = new FolderBrowserDialogEx();
             folderBrowserEx.SelectedPath = LastPath;
             folderBrowserEx.ShowNewFolderButton = false;
-            var _res = folderBrowserEx.ShowDialog(this.GetIWin32Window());
-            if (_res == System.Windows.Forms.DialogResult.OK)
+            var dialogResult = folderBrowserEx.ShowDialog(this.GetIWin32Window());
+            if (dialogResult == System.Windows.Forms.DialogResult.OK)
             {
                 var result = folderBrowserEx.SelectedPath;
                 LastPath = result;
@@ -191,8 +191,8 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
             var folderBrowserEx = new FolderBrowserDialogEx();
             folderBrowserEx.SelectedPath = LastPath;
             folderBrowserEx.ShowNewFolderButton = false;
-            var _res = folderBrowserEx.ShowDialog(this.GetIWin32Window());
-            if (_res == System.Windows.Forms.DialogResult.OK)
+            var dialogResult = folderBrowserEx.ShowDialog(this.GetIWin32Window());
+            if (dialogResult == System.Windows.Forms.DialogResult.OK)
             {
                 OutPath = folderBrowserEx.SelectedPath;
                 var newOutpath = string.Empty;
@@ -339,8 +339,8 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                         // The report is written before the message box. The links below pick the
                         // newest report file from the output folder, so it must already exist.
                         GenerateReport("failed", MTF10LowerLimit, NoiseUpperLimit);
-                        var _message = "One of the quality assurance data is out-of-range.\nMake sure that the used data container contains the phantom described in the system manual. Please rerun the program. If the error remains, please contact your system technician.";
-                        MessageBox.Show(_message, "Quality Assurance Tool", MessageBoxButton.OK, MessageBoxImage.Information);
+                        var message = "One of the quality assurance data is out-of-range.\nMake sure that the used data container contains the phantom described in the system manual. Please rerun the program. If the error remains, please contact your system technician.";
+                        MessageBox.Show(message, "Quality Assurance Tool", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                     else
                     {
@@ -382,20 +382,20 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                 }
 
                 Values.IsDocumentEnabled = true;
-                var paragraph2 = new Paragraph();
-                Values.Document.Blocks.Add(paragraph2);
+                var logParagraph = new Paragraph();
+                Values.Document.Blocks.Add(logParagraph);
 
-                var link2 = new Hyperlink();
-                link2.IsEnabled = true;
-                link2.Inlines.Add("Please click to open the log file.\n\n");
+                var logLink = new Hyperlink();
+                logLink.IsEnabled = true;
+                logLink.Inlines.Add("Please click to open the log file.\n\n");
                 var appSettings = ConfigurationManager.OpenExeConfiguration(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "QualityAssurance.exe"));
                 var outdir = appSettings.AppSettings.Settings["outputdir"].Value;
                 // The log link searches the configured "outputdir" again, because the log target
                 // was created there and not in the run's output folder.
                 var logfilename = Directory.GetFiles(outdir).Last(file => file.Contains("QATool"));
-                link2.NavigateUri = new Uri(logfilename);
-                link2.RequestNavigate += Link_requestNavigate;
-                paragraph2.Inlines.Add(link2);
+                logLink.NavigateUri = new Uri(logfilename);
+                logLink.RequestNavigate += Link_requestNavigate;
+                logParagraph.Inlines.Add(logLink);
 
                 btn_Compute.IsEnabled = true;
                 btn_InFolder.IsEnabled = true;
@@ -427,7 +427,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
         {
             // LocalPath turns the file URI back into a path. The shell then opens it with the
             // associated application or Explorer.
-            System.Diagnostics.Process.Start(e.Uri.LocalPath.ToString());
+            System.Diagnostics.Process.Start(e.Uri.LocalPath);
         }
 
         #endregion
@@ -484,13 +484,13 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                 result = textRange.Text;
                 // The RichTextBox text always ends in a paragraph break ("\r\n"), so the last two
                 // characters are cut off. A length of 0 or 1 leaves the path empty.
-                result = result.Remove((result.Length - 2));
+                result = result.Remove(result.Length - 2);
             }
             // Quotes come in when a path is pasted as copied from Explorer. They are removed so
             // the value can be used as a directory path.
             if (result.Contains("\""))
             {
-                result = result.Replace(("\""), string.Empty).Trim();
+                result = result.Replace("\"", string.Empty).Trim();
             }
 
             this._QAprogram.InputPath = result;
@@ -519,7 +519,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                 result = textRange.Text;
                 // The RichTextBox text always ends in a paragraph break ("\r\n"), so the last two
                 // characters are cut off before the path is stored.
-                result = result.Remove((result.Length - 2));
+                result = result.Remove(result.Length - 2);
             }
             this._QAprogram.OutputPath = result;
         }
@@ -592,9 +592,8 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
 
             document = new MigraDoc.DocumentObjectModel.Document();
             Section reportSection = document.AddSection();
-            var assemblyDirectory2 = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            var imagePath2 = System.IO.Path.Combine(assemblyDirectory2, @"media\Evvovik_Logo2a.png");
-            var imageLogo = reportSection.AddImage(imagePath2);
+            var logoPath = System.IO.Path.Combine(assemblyDirectory, @"media\Evvovik_Logo2a.png");
+            var imageLogo = reportSection.AddImage(logoPath);
             imageLogo.Left = ShapePosition.Right;
 
             AddEmptySpaceInSection(reportSection, 1);
@@ -879,13 +878,13 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
             //Add PlotFigure to report
             var model = this._viewModelMTF.PlotModel;
             // A fixed temp file name is used, so it is overwritten on every report.
-            var imagePath3 = System.IO.Path.GetTempPath() + "tempImage.png";
-            using (var stream = File.Create(imagePath3))
+            var plotImagePath = System.IO.Path.GetTempPath() + "tempImage.png";
+            using (var stream = File.Create(plotImagePath))
             {
                 // 2400x1200 pixels at 384 dpi gives a figure 6.25 x 3.125 inches wide. The image
                 // is rendered to the same stream before MigraDoc refers to the file.
                 PngExporter.Export(model, stream, 2400, 1200, OxyColor.FromRgb(255,255,255), 384);
-                    var imagePlot = reportSection.AddImage(imagePath3);
+                    var imagePlot = reportSection.AddImage(plotImagePath);
                 imagePlot.Left = ShapePosition.Center;
                 AddEmptySpaceInSection(reportSection, 0.5);
             }

@@ -98,13 +98,13 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
         {
             if (logLevelString == null)
                 return defaultLogLevel;
-            string[] times = logLevelString.Split('|');
-            if (times.Length == 0)
+            string[] levels = logLevelString.Split('|');
+            if (levels.Length == 0)
                 return defaultLogLevel;
 
             // Only the text before the first '|' counts, and case is ignored, so "debug|info"
             // yields "DEBUG". An unknown or empty first part falls back to the default.
-            string logLevelFirst = times[0].ToUpper();
+            string logLevelFirst = levels[0].ToUpper();
 
             if (logLevelFirst == "FATAL" || logLevelFirst == "ERROR" || logLevelFirst == "WARN" || logLevelFirst == "INFO" || logLevelFirst == "ALL" || logLevelFirst == "DEBUG")
                 return logLevelFirst;

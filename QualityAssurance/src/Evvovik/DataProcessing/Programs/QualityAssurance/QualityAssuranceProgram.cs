@@ -229,9 +229,9 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
 
             // From here on, number formatting and parsing on every thread use the invariant
             // culture, so report values get a "." as the decimal separator.
-            var currentCulture = System.Globalization.CultureInfo.InvariantCulture;
-            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = currentCulture;
-            Thread.CurrentThread.CurrentCulture = currentCulture;
+            var invariantCulture = System.Globalization.CultureInfo.InvariantCulture;
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = invariantCulture;
+            Thread.CurrentThread.CurrentCulture = invariantCulture;
 
             // Ensure passive wait policy for processing
             MiscStaticTools.SetOmpWaitPolicyPassive();
@@ -286,10 +286,10 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                         }
                         else
                         {
-                            var dict = svrConfig.Element("appSettings").Descendants("add")
+                            var appSettings = svrConfig.Element("appSettings").Descendants("add")
                                              .Select(x => new Tuple<string, string>(x.Attribute("key").Value, x.Attribute("value").Value))
                                              .ToList();
-                            foreach (Tuple<string, string> d in dict)
+                            foreach (Tuple<string, string> d in appSettings)
                             {
                                 if (d.Item1.Equals("DataContainersRootPath"))
                                 {
@@ -650,12 +650,12 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                     // The free-space check runs only when the folder has just been created. Below
                     // 3.8 GB (free bytes divided by 1024^3) an empty string is returned, and
                     // OutputPath stays unchanged.
-                    double aFreeBytes = DiskSpace.GetDiskFreeSpaceFreeBytesAvailableToCaller(di.FullName);
-                    aFreeBytes /= 1024.0 * 1024 * 1024;
+                    double freeGigabytes = DiskSpace.GetDiskFreeSpaceFreeBytesAvailableToCaller(di.FullName);
+                    freeGigabytes /= 1024.0 * 1024 * 1024;
                     const double minDiskSpaceLimit = 3.8; // in GB
-                    if (aFreeBytes < minDiskSpaceLimit)
+                    if (freeGigabytes < minDiskSpaceLimit)
                     {
-                        RaiseMessage(string.Format("Only {0} GB space avail, not proceeding", aFreeBytes), LogLevel.Error);
+                        RaiseMessage(string.Format("Only {0} GB space avail, not proceeding", freeGigabytes), LogLevel.Error);
                         return string.Empty;
                     }
                 }
@@ -1089,7 +1089,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                         // The type is detected from the ToString text, and the cast is wrapped so
                         // that a projection image of a different pixel type is logged as a warning
                         // and does not break the event.
-                        this.ProjectionImage = (BasicProjectionImage<ushort>)(object)d.DataObject;
+                        this.ProjectionImage = (BasicProjectionImage<ushort>)d.DataObject;
                     }
                     catch (Exception ex)
                     {
@@ -1104,7 +1104,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                 {
                     try
                     {
-                        this.Volume = (IDPDataObject)(object)d.DataObject;
+                        this.Volume = (IDPDataObject)d.DataObject;
                     }
                     catch (Exception ex)
                     {
@@ -1119,12 +1119,12 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                         // The result blob is recognised only by its UID containing "XMLDocument";
                         // any exception while reading it is logged at Info level, so the MTF,
                         // noise and CT properties keep their previous values.
-                        QualityCheckEvvovik3DRecoResultFDA xmlprocessor = XmlHelper<QualityCheckEvvovik3DRecoResultFDA>.DeserializeFromBlob(d.DataBytes);
-                        this.Mtf = xmlprocessor.MTF;
-                        this.FreqSamp = xmlprocessor.FreqSamp;
-                        this.Mtf10 = ((QualityCheckEvvovik3DRecoResult)xmlprocessor).MTF10QualityParam.Value.Value;
-                        this.Mtf50 = xmlprocessor.MTF50QualityParam.Value.Value;
-                        this.Noise = xmlprocessor.NoiseQualityParam.Value.Value;
+                        QualityCheckEvvovik3DRecoResultFDA qualityResult = XmlHelper<QualityCheckEvvovik3DRecoResultFDA>.DeserializeFromBlob(d.DataBytes);
+                        this.Mtf = qualityResult.MTF;
+                        this.FreqSamp = qualityResult.FreqSamp;
+                        this.Mtf10 = qualityResult.MTF10QualityParam.Value.Value;
+                        this.Mtf50 = qualityResult.MTF50QualityParam.Value.Value;
+                        this.Noise = qualityResult.NoiseQualityParam.Value.Value;
 
                         // NaN or infinite noise is stored as -1 so that the report shows a fixed
                         // marker instead of a non-number; the contrast scale below follows the
@@ -1134,13 +1134,13 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                             this.Noise = -1;
                         }
 
-                        this.ContrastScale = xmlprocessor.ContrastScaleQualityParam.Value.Value;
+                        this.ContrastScale = qualityResult.ContrastScaleQualityParam.Value.Value;
                         if (double.IsNaN(this.ContrastScale) || double.IsInfinity(this.ContrastScale))
                         {
                             this.ContrastScale = -1;
                         }
 
-                        this.MeanCT = xmlprocessor.MeanRefMaterial1Param.Value.Value;
+                        this.MeanCT = qualityResult.MeanRefMaterial1Param.Value.Value;
                     }
                     catch (Exception exc)
                     {
@@ -1165,7 +1165,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                 _dpManager.Release();
                 waitHandleReleased.WaitOne();
                 _dpManager = null;
-                this.RaiseMessage(string.Format("All released", 1), LogLevel.Info);
+                this.RaiseMessage("All released", LogLevel.Info);
             }
         }
 
@@ -1214,12 +1214,12 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
             string chainfile = string.Empty;
             // The "Quality" entry is added by Run after SetData, so this method works only after
             // Run has built the chain list.
-            foreach (Tuple<string, string> tup in this._chains)
+            foreach (Tuple<string, string> chainEntry in this._chains)
             {
-                if (tup.Item1.Equals("Quality"))
+                if (chainEntry.Item1.Equals("Quality"))
                 {
-                    uid = tup.Item1;
-                    chainfile = tup.Item2;
+                    uid = chainEntry.Item1;
+                    chainfile = chainEntry.Item2;
                     hasQualityCheckFDAField = true;
                     break;
                 }
@@ -1239,7 +1239,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
             // wait _errorOccurred has to be checked to tell which of them happened.
             waitHandle.WaitOne();
 
-            this.RaiseMessage(string.Format("All initialized", 1), LogLevel.Info);
+            this.RaiseMessage("All initialized", LogLevel.Info);
 
             if (this._errorOccurred)
             {
@@ -1247,7 +1247,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                 _dpManager.Release();
                 waitHandleReleased.WaitOne();
                 _dpManager = null;
-                this.RaiseMessage(string.Format("All released", 1), LogLevel.Info);
+                this.RaiseMessage("All released", LogLevel.Info);
                 return;
             }
 
@@ -1306,12 +1306,12 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
             // method returns before using it.
             string chain = Path.Combine(dce.GetCorrPath(), uid);
             bool hasValue = false;
-            foreach (Tuple<string, string> srt in this._chains)
+            foreach (Tuple<string, string> chainEntry in this._chains)
             {
-                if (srt.Item1.Equals("RCU"))
+                if (chainEntry.Item1.Equals("RCU"))
                 {
-                    uid = srt.Item1;
-                    chain = srt.Item2;
+                    uid = chainEntry.Item1;
+                    chain = chainEntry.Item2;
                     hasValue = true;
                     break;
                 }
@@ -1327,7 +1327,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
             this._dpManager.Initialize(order);
             waitHandle.WaitOne();
 
-            this.RaiseMessage(string.Format("All initialized", 1), LogLevel.Info);
+            this.RaiseMessage("All initialized", LogLevel.Info);
 
             if (this._errorOccurred)
             {
@@ -1335,7 +1335,7 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
                 this._dpManager.Release();
                 waitHandleReleased.WaitOne();
                 _dpManager = null;
-                this.RaiseMessage(string.Format("All released", 1), LogLevel.Info);
+                this.RaiseMessage("All released", LogLevel.Info);
                 return;
             }
 
@@ -1455,19 +1455,19 @@ namespace Evvovik.DataProcessing.Programs.QualityAssurance
         private string ReadChainFile(string configName)
         {
             string chainfile = null;
-            string c_chainfile = ConfigurationManager.AppSettings[configName];
+            string configuredChainFile = ConfigurationManager.AppSettings[configName];
 
-            if (!string.IsNullOrEmpty(c_chainfile))
+            if (!string.IsNullOrEmpty(configuredChainFile))
             {
-                if (File.Exists(c_chainfile))
+                if (File.Exists(configuredChainFile))
                 {
-                    chainfile = c_chainfile;
+                    chainfile = configuredChainFile;
                 }
                 else
                 {
                     // A chain file that is configured but missing throws. An unset key gives null,
                     // which is passed on as the chain path.
-                    throw new FileNotFoundException(c_chainfile);
+                    throw new FileNotFoundException(configuredChainFile);
                 }
             }
 
