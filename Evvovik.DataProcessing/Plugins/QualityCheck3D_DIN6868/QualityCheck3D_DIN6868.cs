@@ -89,9 +89,9 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
             {
                 if (dataObject is IProjection)
                 {
-                    if (((IProjection)dataObject).Index == ((QualityCheckDIN6868RecoResult)_params).CheckProjImageNo)
+                    if (((IProjection)dataObject).Index == _params.CheckProjImageNo)
                     {
-                        Logger.Debug("ProcessDataObject: storing projection image {0}", ((QualityCheckDIN6868RecoResult)_params).CheckProjImageNo);
+                        Logger.Debug("ProcessDataObject: storing projection image {0}", _params.CheckProjImageNo);
                         _projImg = (IGenericImage)dataObject;
                     }
                 }
@@ -142,12 +142,12 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
 
             int kV, mA, pulseTime;
             bool isHD;
-            kV = (int)_recordingBegin.Image.KV;
+            kV = _recordingBegin.Image.KV;
             // The table index is MA / 100. For example, an MA of 700 gives index 7.
-            mA = (int)(_recordingBegin.Image.MA / 100);
-            pulseTime = (int)_recordingBegin.Image.Pulsewidth;
-            // This decides which dose table applies. The constant is compared as it stands.
-            isHD = ((int)_recordingBegin.Image.ResolutionMode == 16777249);
+            mA = _recordingBegin.Image.MA / 100;
+            pulseTime = _recordingBegin.Image.Pulsewidth;
+            // This decides which dose table applies.
+            isHD = (_recordingBegin.Image.ResolutionMode == P2K_EO_FCTID_TYPE.P2K_IMG_RESOLUTION_M_3D_HD);
             
             Logger.Info("Settings: kV: {0}  mA: {1}  HDMode: {2}", kV, mA, isHD);
 
@@ -226,13 +226,11 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
                     dynamic slices;
                     if(_volume is IVolume<float>)
                     {
-                        IVolume<float> tmpVol = _volume as IVolume<float>;
-                        slices = PrepareVisualInspectionSlices(tmpVol);
+                        slices = PrepareVisualInspectionSlices(_volume as IVolume<float>);
                     }
                     else
                     {
-                        IVolume<ushort> tmpVol = _volume as IVolume<ushort>;
-                        slices = PrepareVisualInspectionSlices(tmpVol);
+                        slices = PrepareVisualInspectionSlices(_volume as IVolume<ushort>);
                     }
 
                     foreach (var s in slices)
@@ -285,7 +283,7 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
             this.Logger.Info("query MetaData to decide if we want AcceptanceTest or ConstancyTest");
             // With no usable QualityCheckInfo this defaults to an acceptance test that uses the
             // default dose.
-            bool doQualityCheck = true;
+            bool isAcceptanceTest = true;
             bool yearlyConstancyCheck = true;
             QualityCheckDIN6868Result previousQualityCheckResult = null;
             QualityCheckInfo qualityCheckInfo = GetMetaData<QualityCheckInfo>("QualityCheckInfo", -1, null);
@@ -305,13 +303,13 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
                         // the default dose is used further on. The main type is applied only when
                         // deserialisation succeeds. On a failure the run falls back to acceptance.
                         previousQualityCheckResult = XmlHelper<QualityCheck3DResult>.DeserializeFromBlob(qualityCheckInfo.DataResult) as QualityCheckDIN6868Result;
-                        doQualityCheck = qualityCheckInfo.QualityCheckType.MainType == QualityCheckType.MainTypeEnum.Acceptance;
+                        isAcceptanceTest = qualityCheckInfo.QualityCheckType.MainType == QualityCheckType.MainTypeEnum.Acceptance;
                         this.Logger.Info("QualityCheckType MainType: {0}", qualityCheckInfo.QualityCheckType.MainType);
                     }
                     catch (Exception ex)
                     {
                         previousQualityCheckResult = null;
-                        doQualityCheck = true;
+                        isAcceptanceTest = true;
                         this.Logger.Error("Error deserializing DataResult (QualityCheckDIN6868Result) \"{0}\"", ex);
                     }
                 }
@@ -339,16 +337,16 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
             double doseInRotationCenter;
             // The value returned is the dose used for the reference. This is the mean of the three
             // acceptance doses, or the constancy dose, or the default dose.
-            double measuredDoseMean = CheckDoseReproducibility(roiDefinitions, doQualityCheck, previousQualityCheckResult, yearlyConstancyCheck, out doseInRotationCenter);
-            if (doQualityCheck)
+            double measuredDoseMean = CheckDoseReproducibility(roiDefinitions, isAcceptanceTest, previousQualityCheckResult, yearlyConstancyCheck, out doseInRotationCenter);
+            if (isAcceptanceTest)
             {
                 DoLengthMeasurement(roiDefinitions, RENDER_ROIS_TO_IMAGES);
             }
-            CalculateMtf(roiDefinitions, doQualityCheck, previousQualityCheckResult, RENDER_ROIS_TO_IMAGES);
-            float optimalContrast = CalculateAbnahmeIndikator(roiDefinitions, doQualityCheck, doseInRotationCenter, measuredDoseMean, previousQualityCheckResult, RENDER_ROIS_TO_IMAGES);
+            CalculateMtf(roiDefinitions, isAcceptanceTest, previousQualityCheckResult, RENDER_ROIS_TO_IMAGES);
+            float optimalContrast = CalculateAbnahmeIndikator(roiDefinitions, isAcceptanceTest, doseInRotationCenter, measuredDoseMean, previousQualityCheckResult, RENDER_ROIS_TO_IMAGES);
             CalculateHomogeneity(roiDefinitions, optimalContrast, RENDER_ROIS_TO_IMAGES);
 
-            this.Logger.Info("QualityCheck passed state: {0}", ((QualityCheckDIN6868RecoResult)_params).AllPerformedTestsArePassed());
+            this.Logger.Info("QualityCheck passed state: {0}", _params.AllPerformedTestsArePassed());
             return new BasicResult<byte[]>(XmlHelper<QualityCheckDIN6868RecoResult>.SerializeToUtf8Blob((QualityCheckDIN6868RecoResult)_params, true));
         }
 
@@ -371,7 +369,7 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
                 // the slice centre.
                 RoiBaseClass roi_structure_element = new RoiBaseClass(-0.95f * image_size_mm / 2f,
                     (float)(_params.SlicePosZ + _zPosMM_StructureElement - _volSliceSagittal.VolumeParameter.Origin[2] - image_height_mm / 2.0),
-                    0.95f * image_size_mm, (float)_volSliceSagittal.PixelSizeY);
+                    0.95f * image_size_mm, _volSliceSagittal.PixelSizeY);
                 this.Logger.Debug("sagittal slice  z: {0} -> {1}", this._params.SlicePosZ + _zPosMM_StructureElement,
                     roi_structure_element.YPosMM);
                 // The sagittal rows were stored bottom-up, so the sign is flipped to match the
@@ -409,19 +407,19 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
             int height = 300;
             if (_volSliceAxial != null)
             {
-                height = (int)(_volSliceAxial.Height * 1.0);
+                height = _volSliceAxial.Height;
             }
 
             retVal = null;
 
-            if ((this._projImg != null))
+            if (this._projImg != null)
             {
-                if ((_projImg is IImage<float>))
+                if (_projImg is IImage<float>)
                 {
                     retVal = this._qualityCheck3D_DIN6868Wrapper.ResizeImg(_projImg as IImage<float>, height, height);
                     this._qualityCheck3D_DIN6868Wrapper.RenderTextToImage(retVal as IImage<float>, "diaphragm", 5, 5);
                 }
-                else if ((_projImg is IImage<ushort>))
+                else if (_projImg is IImage<ushort>)
                 {
                     retVal = this._qualityCheck3D_DIN6868Wrapper.ResizeImg(_projImg as IImage<ushort>, height, height);
                     this._qualityCheck3D_DIN6868Wrapper.RenderTextToImage(retVal as IImage<ushort>, "diaphragm", 5, 5);
@@ -437,14 +435,14 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
         /// gives 9.375. This first value is based on the default dose and is kept whenever a branch
         /// below does not recompute it.
         /// </summary>
-        private double CheckDoseReproducibility(QualityCheck3D_ROIDefinitions roiDefinitions, bool doQualityCheck, QualityCheckDIN6868Result previousQualityCheckResult, bool yearlyConstancyCheck, out double doseInRotationCenter)
+        private double CheckDoseReproducibility(QualityCheck3D_ROIDefinitions roiDefinitions, bool isAcceptanceTest, QualityCheckDIN6868Result previousQualityCheckResult, bool yearlyConstancyCheck, out double doseInRotationCenter)
         {
             double isoCenterDose = this._defaultDose;
 
             this.Logger.Info("performing dose check");
-            doseInRotationCenter = isoCenterDose * ((QualityCheckDIN6868RecoResult)_params).FocusDetectorDistanceMM / ((QualityCheckDIN6868RecoResult)_params).FocusRotationCenterDistance * ((QualityCheckDIN6868RecoResult)_params).RadiatedDetectorWidthMM / roiDefinitions.VolumeDiameterMM;
+            doseInRotationCenter = isoCenterDose * _params.FocusDetectorDistanceMM / _params.FocusRotationCenterDistance * _params.RadiatedDetectorWidthMM / roiDefinitions.VolumeDiameterMM;
 
-            if (doQualityCheck)
+            if (isAcceptanceTest)
             {
                 double previousDoseMesurementAcceptance1 = this._defaultDose;
                 double previousDoseMesurementAcceptance2 = this._defaultDose;
@@ -473,13 +471,12 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
                     doseMeasurement = previousDoseMesurementAcceptance3;
                 }
 
-                double acceptedIsoCenterDose = isoCenterDose;
-                ((QualityCheckDIN6868RecoResult)_params).DoseReproducibilityQualityParam.Reference = (float)acceptedIsoCenterDose;
-                ((QualityCheckDIN6868RecoResult)_params).DoseReproducibilityQualityParam.Value = (float)doseMeasurement;
-                this.Logger.Info("Dose quality check: {0}", ((QualityCheckDIN6868RecoResult)_params).DoseReproducibilityQualityParam.PrettyPrintAcceptance((float)doseMeasurement));
-                doseInRotationCenter = isoCenterDose * ((QualityCheckDIN6868RecoResult)_params).FocusDetectorDistanceMM / ((QualityCheckDIN6868RecoResult)_params).FocusRotationCenterDistance * ((QualityCheckDIN6868RecoResult)_params).RadiatedDetectorWidthMM / roiDefinitions.VolumeDiameterMM;
-                ((QualityCheckDIN6868RecoResult)_params).IsoCenterDoseQualityParam.Value = (float)doseInRotationCenter;
-                this.Logger.Info("Dose in rotation center: {0}", ((QualityCheckDIN6868RecoResult)_params).IsoCenterDoseQualityParam.PrettyPrintAcceptance((float)doseInRotationCenter));
+                _params.DoseReproducibilityQualityParam.Reference = (float)isoCenterDose;
+                _params.DoseReproducibilityQualityParam.Value = (float)doseMeasurement;
+                this.Logger.Info("Dose quality check: {0}", _params.DoseReproducibilityQualityParam.PrettyPrintAcceptance((float)doseMeasurement));
+                doseInRotationCenter = isoCenterDose * _params.FocusDetectorDistanceMM / _params.FocusRotationCenterDistance * _params.RadiatedDetectorWidthMM / roiDefinitions.VolumeDiameterMM;
+                _params.IsoCenterDoseQualityParam.Value = (float)doseInRotationCenter;
+                this.Logger.Info("Dose in rotation center: {0}", _params.IsoCenterDoseQualityParam.PrettyPrintAcceptance((float)doseInRotationCenter));
             }
             else if (yearlyConstancyCheck)
             {
@@ -502,12 +499,12 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
                 }
                 else
                 {
-                    ((QualityCheckDIN6868RecoResult)_params).DoseConstancyQualityParam.Reference = (float)refDoseMeasurement;
-                    ((QualityCheckDIN6868RecoResult)_params).DoseConstancyQualityParam.Value = (float)doseMeasurement;
-                    this.Logger.Info("Dose constancy check: {0}", ((QualityCheckDIN6868RecoResult)_params).DoseConstancyQualityParam.PrettyPrintAcceptance((float)doseMeasurement));
-                    doseInRotationCenter = isoCenterDose * ((QualityCheckDIN6868RecoResult)_params).FocusDetectorDistanceMM / ((QualityCheckDIN6868RecoResult)_params).FocusRotationCenterDistance * ((QualityCheckDIN6868RecoResult)_params).RadiatedDetectorWidthMM / roiDefinitions.VolumeDiameterMM;
-                    ((QualityCheckDIN6868RecoResult)_params).IsoCenterDoseQualityParam.Value = (float)doseInRotationCenter;
-                    this.Logger.Info("Dose in rotation center: {0}", ((QualityCheckDIN6868RecoResult)_params).IsoCenterDoseQualityParam.PrettyPrintAcceptance((float)doseInRotationCenter));
+                    _params.DoseConstancyQualityParam.Reference = (float)refDoseMeasurement;
+                    _params.DoseConstancyQualityParam.Value = (float)doseMeasurement;
+                    this.Logger.Info("Dose constancy check: {0}", _params.DoseConstancyQualityParam.PrettyPrintAcceptance((float)doseMeasurement));
+                    doseInRotationCenter = isoCenterDose * _params.FocusDetectorDistanceMM / _params.FocusRotationCenterDistance * _params.RadiatedDetectorWidthMM / roiDefinitions.VolumeDiameterMM;
+                    _params.IsoCenterDoseQualityParam.Value = (float)doseInRotationCenter;
+                    this.Logger.Info("Dose in rotation center: {0}", _params.IsoCenterDoseQualityParam.PrettyPrintAcceptance((float)doseInRotationCenter));
                 }
             }
 
@@ -537,13 +534,13 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
                 pixelSize = _volSliceAxial.PixelSizeY;
             }
 
-            double expectedDistance = ((QualityCheckDIN6868RecoResult)_params).SpatialResolutionQualityParam.Reference;
+            double expectedDistance = _params.SpatialResolutionQualityParam.Reference;
             // For example, a pixel size of 0.2 mm, an expected distance of 100 and a measured
             // distance of 98 give 0.2 * 100 / 98 = 0.204.
             double spatial_resolution_result = (double)pixelSize * expectedDistance / distance;
-            ((QualityCheckDIN6868RecoResult)_params).SpatialResolutionQualityParam.Reference = (float)pixelSize;
-            ((QualityCheckDIN6868RecoResult)_params).SpatialResolutionQualityParam.Value = spatial_resolution_result;
-            this.Logger.Info("Spatial resolution quality check: {0}", ((QualityCheckDIN6868RecoResult)_params).SpatialResolutionQualityParam.PrettyPrintAcceptance(spatial_resolution_result));
+            _params.SpatialResolutionQualityParam.Reference = pixelSize;
+            _params.SpatialResolutionQualityParam.Value = spatial_resolution_result;
+            this.Logger.Info("Spatial resolution quality check: {0}", _params.SpatialResolutionQualityParam.PrettyPrintAcceptance(spatial_resolution_result));
 
             if (renderROI)
             {
@@ -557,13 +554,13 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
         /// MTF50 with the value from the previous result, and without one they compare it with
         /// itself.
         /// </summary>
-        private void CalculateMtf(QualityCheck3D_ROIDefinitions roiDefinitions, bool doQualityCheck, QualityCheckDIN6868Result previousQualityCheckResult, bool renderROI)
+        private void CalculateMtf(QualityCheck3D_ROIDefinitions roiDefinitions, bool isAcceptanceTest, QualityCheckDIN6868Result previousQualityCheckResult, bool renderROI)
         {
             float mtf10 = 0;
             float mtf50 = 0;
 
             this.Logger.Info("MTF calculation");
-            bool success = this._qualityCheck3D_DIN6868Wrapper.CalcOptimalMTF(_volSliceAxial, roiDefinitions.MTF_ROI1, roiDefinitions.MTF_ROI2, ((QualityCheckDIN6868RecoResult)_params).MTFCurve, ((QualityCheckDIN6868RecoResult)_params).MTFFrequencies, ref mtf10, ref mtf50, renderROI);
+            bool success = this._qualityCheck3D_DIN6868Wrapper.CalcOptimalMTF(_volSliceAxial, roiDefinitions.MTF_ROI1, roiDefinitions.MTF_ROI2, _params.MTFCurve, _params.MTFFrequencies, ref mtf10, ref mtf50, renderROI);
             if (!success)
             {
                 ErrorEdgeNotFound("No suitable ROI for mtf calculation found");
@@ -573,9 +570,9 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
             {
                 this.Logger.Info("MTF5 quality check: {0}", mtf50);
             }
-            ((QualityCheckDIN6868RecoResult)_params).MTF50 = mtf50;
-            ((QualityCheckDIN6868RecoResult)_params).MTF10QualityParam.Value = (float)mtf10;
-            this.Logger.Info("MTF10 quality check: {0}", ((QualityCheckDIN6868RecoResult)_params).MTF10QualityParam.PrettyPrintAcceptance(mtf10));
+            _params.MTF50 = mtf50;
+            _params.MTF10QualityParam.Value = mtf10;
+            this.Logger.Info("MTF10 quality check: {0}", _params.MTF10QualityParam.PrettyPrintAcceptance(mtf10));
 
             if (renderROI)
             {
@@ -583,7 +580,7 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
                 this._qualityCheck3D_DIN6868Wrapper.RenderROIToImage(_volSliceAxial, roiDefinitions.MTF_ROI2);
             }
 
-            if (!doQualityCheck)
+            if (!isAcceptanceTest)
             {
                 double mtf50ConstancyCheck = mtf50;
                 if (previousQualityCheckResult != null)
@@ -591,9 +588,9 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
                     mtf50ConstancyCheck = previousQualityCheckResult.MTF50;
                 }
 
-                ((QualityCheckDIN6868RecoResult)_params).MTF50ConstancyQualityParam.Reference = mtf50ConstancyCheck;
-                ((QualityCheckDIN6868RecoResult)_params).MTF50ConstancyQualityParam.Value = (float)mtf50;
-                this.Logger.Info("MTF50 constancy check: {0}", ((QualityCheckDIN6868RecoResult)_params).MTF50ConstancyQualityParam.PrettyPrintAcceptance(mtf50));
+                _params.MTF50ConstancyQualityParam.Reference = mtf50ConstancyCheck;
+                _params.MTF50ConstancyQualityParam.Value = mtf50;
+                this.Logger.Info("MTF50 constancy check: {0}", _params.MTF50ConstancyQualityParam.PrettyPrintAcceptance(mtf50));
             }
         }
 
@@ -602,7 +599,7 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
         /// from it. Constancy compares it with the previous CNR, or with itself when there is no
         /// previous result. The optimal contrast returned feeds the homogeneity step.
         /// </summary>
-        private float CalculateAbnahmeIndikator(QualityCheck3D_ROIDefinitions roiDefinitions, bool doQualityCheck, double doseInRotationCenter, double measuredDoseMean, QualityCheckDIN6868Result previousQualityCheckResult, bool renderROI)
+        private float CalculateAbnahmeIndikator(QualityCheck3D_ROIDefinitions roiDefinitions, bool isAcceptanceTest, double doseInRotationCenter, double measuredDoseMean, QualityCheckDIN6868Result previousQualityCheckResult, bool renderROI)
         {
             float cnr = 0;
             float optimalContrast = 0;
@@ -613,7 +610,7 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
             {
                 this.Logger.Info("cnr calculation: {0}", cnr);
             }
-            ((QualityCheckDIN6868RecoResult)_params).CNR = cnr;
+            _params.CNR = cnr;
 
             if (renderROI)
             {
@@ -621,18 +618,18 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
                 this._qualityCheck3D_DIN6868Wrapper.RenderROIToImage(_volSliceAxialAveraged, roiDefinitions.CNR_ROI2);
             }
 
-            if (doQualityCheck)
+            if (isAcceptanceTest)
             {
                 this.Logger.Info("acceptance test");
                 // The quality indicator is CNR / (dose * k^2) * 100, with k = 1 / (2 * MTF50). For
                 // example, MTF50 = 1 gives k = 0.5 and k^2 = 0.25. With a CNR of 2 and a dose of
                 // 4, that is 2 / 1 * 100 = 200. An MTF50 of 0 makes k infinite.
-                double mtfOrKerneldefinition = 1.0 / (2.0 * ((QualityCheckDIN6868RecoResult)_params).MTF50);
+                double mtfOrKerneldefinition = 1.0 / (2.0 * _params.MTF50);
                 double qualityIndicator = cnr / (doseInRotationCenter * mtfOrKerneldefinition * mtfOrKerneldefinition);
                 qualityIndicator = qualityIndicator * 100.0;
                 this.Logger.Info("measured dose: {0}  dose at rotation center: {1}", measuredDoseMean, doseInRotationCenter);
-                ((QualityCheckDIN6868RecoResult)_params).QualityIndicatorQualityParam.Value = (float)qualityIndicator;
-                this.Logger.Info("Quality indicator (Abnahmeindikator) check: {0}", ((QualityCheckDIN6868RecoResult)_params).QualityIndicatorQualityParam.PrettyPrintAcceptance((float)qualityIndicator));
+                _params.QualityIndicatorQualityParam.Value = (float)qualityIndicator;
+                this.Logger.Info("Quality indicator (Abnahmeindikator) check: {0}", _params.QualityIndicatorQualityParam.PrettyPrintAcceptance((float)qualityIndicator));
             }
             else
             {
@@ -642,9 +639,9 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
                     cnrConstancyCheck = (float)previousQualityCheckResult.CNR;
                 }
 
-                ((QualityCheckDIN6868RecoResult)_params).CNRConstancyQualityParam.Reference = cnrConstancyCheck;
-                ((QualityCheckDIN6868RecoResult)_params).CNRConstancyQualityParam.Value = cnr;
-                this.Logger.Info("CNR constancy check: {0}", ((QualityCheckDIN6868RecoResult)_params).CNRConstancyQualityParam.PrettyPrintAcceptance(cnr));
+                _params.CNRConstancyQualityParam.Reference = cnrConstancyCheck;
+                _params.CNRConstancyQualityParam.Value = cnr;
+                this.Logger.Info("CNR constancy check: {0}", _params.CNRConstancyQualityParam.PrettyPrintAcceptance(cnr));
             }
 
             return optimalContrast;
@@ -663,8 +660,8 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
                 roiDefinitions.Homogeneity_ROICenter, roiDefinitions.Homogeneity_ROIUp,
                 roiDefinitions.Homogeneity_ROIDown, roiDefinitions.Homogeneity_ROILeft,
                 roiDefinitions.Homogeneity_ROIRight, optimalContrast);
-            ((QualityCheckDIN6868RecoResult)_params).HomogeneityQualityParam.Value = homogeneity;
-            this.Logger.Info("Homogeneity quality check: {0}", ((QualityCheckDIN6868RecoResult)_params).HomogeneityQualityParam.PrettyPrintAcceptance(homogeneity));
+            _params.HomogeneityQualityParam.Value = homogeneity;
+            this.Logger.Info("Homogeneity quality check: {0}", _params.HomogeneityQualityParam.PrettyPrintAcceptance(homogeneity));
             if (renderROI)
             {
                 this._qualityCheck3D_DIN6868Wrapper.RenderROIToImage(_volSliceAxialHomogeneity, roiDefinitions.Homogeneity_ROICenter);
@@ -691,8 +688,8 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
             this._volSliceSagittal.PixelSizeX = (float)vol.VolParameter.VoxelSizeY;
             this._volSliceSagittal.PixelSizeY = (float)vol.VolParameter.VoxelSizeZ;
             _volSliceSagittal.VolumeParameter = vol.VolParameter;
-            int slicePos = (int)((((QualityCheckDIN6868RecoResult)_params).SlicePosX - vol.VolParameter.Origin[0]) / vol.VoxelSizeX);
-            this.Logger.Info("slicePosX: {0}  originX: {1}  -> slicePosX: {2}", ((QualityCheckDIN6868RecoResult)_params).SlicePosX, vol.VolParameter.Origin[0], slicePos);
+            int slicePos = (int)((_params.SlicePosX - vol.VolParameter.Origin[0]) / vol.VoxelSizeX);
+            this.Logger.Info("slicePosX: {0}  originX: {1}  -> slicePosX: {2}", _params.SlicePosX, vol.VolParameter.Origin[0], slicePos);
             if ((slicePos >= 0) && (slicePos < vol.VolSizeX))
             {
                 for (int x = 0; x < _volSliceSagittal.Width; x++)
@@ -714,8 +711,8 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
             _volSliceCoronal.PixelSizeX = (float)vol.VolParameter.VoxelSizeX;
             _volSliceCoronal.PixelSizeY = (float)vol.VolParameter.VoxelSizeZ;
             _volSliceCoronal.VolumeParameter = vol.VolParameter;
-            int slicePosY = (int)((((QualityCheckDIN6868RecoResult)_params).SlicePosY - vol.VolParameter.Origin[1]) / vol.VoxelSizeY);
-            this.Logger.Info("slicePosY: {0}  originY: {1}  -> slicePosY: {2}", ((QualityCheckDIN6868RecoResult)_params).SlicePosY, vol.VolParameter.Origin[1], slicePosY);
+            int slicePosY = (int)((_params.SlicePosY - vol.VolParameter.Origin[1]) / vol.VoxelSizeY);
+            this.Logger.Info("slicePosY: {0}  originY: {1}  -> slicePosY: {2}", _params.SlicePosY, vol.VolParameter.Origin[1], slicePosY);
             if ((slicePosY >= 0) && (slicePosY < vol.VolSizeY))
             {
                 for (int x = 0; x < _volSliceCoronal.Width; x++)
@@ -736,8 +733,8 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
             _volSliceAxial.PixelSizeX = (float)vol.VolParameter.VoxelSizeX;
             _volSliceAxial.PixelSizeY = (float)vol.VolParameter.VoxelSizeY;
             _volSliceAxial.VolumeParameter = vol.VolParameter;
-            int zPlane = (int)((((QualityCheckDIN6868RecoResult)_params).SlicePosZ + _zPosMM_StructureElement - vol.VolParameter.Origin[2]) / vol.VoxelSizeZ);
-            this.Logger.Info("slicePosZ: {0}  originZ: {1}  -> slicePosZ: {2}", ((QualityCheckDIN6868RecoResult)_params).SlicePosZ, vol.VolParameter.Origin[2], zPlane);
+            int zPlane = (int)((_params.SlicePosZ + _zPosMM_StructureElement - vol.VolParameter.Origin[2]) / vol.VoxelSizeZ);
+            this.Logger.Info("slicePosZ: {0}  originZ: {1}  -> slicePosZ: {2}", _params.SlicePosZ, vol.VolParameter.Origin[2], zPlane);
             if ((zPlane >= 0) && (zPlane < vol.VolSizeZ))
             {
                 for (int x = 0; x < _volSliceAxial.Width; x++)
@@ -764,7 +761,7 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
             _volSliceAxialAveraged.PixelSizeY = (float)vol.VolParameter.VoxelSizeY;
             _volSliceAxialAveraged.VolumeParameter = vol.VolParameter;
             int firstSliceId = zPlane - numOfSlices / 2;
-            this.Logger.Info("slicePosZ: {0}  originZ: {1}  -> slicePosZ: {2}", ((QualityCheckDIN6868RecoResult)_params).SlicePosZ, vol.VolParameter.Origin[2], zPlane);
+            this.Logger.Info("slicePosZ: {0}  originZ: {1}  -> slicePosZ: {2}", _params.SlicePosZ, vol.VolParameter.Origin[2], zPlane);
             this.Logger.Info("averaging over {0} slices -> thickness: {1}", numOfSlices, numOfSlices * vol.VolParameter.VoxelSizeZ);
             for (int n = 0; n < this._volSliceAxialAveraged.Width * this._volSliceAxialAveraged.Height; n++)
             {
@@ -795,8 +792,8 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
             _volSliceAxialHomogeneity.PixelSizeX = (float)vol.VolParameter.VoxelSizeX;
             _volSliceAxialHomogeneity.PixelSizeY = (float)vol.VolParameter.VoxelSizeY;
             _volSliceAxialHomogeneity.VolumeParameter = vol.VolParameter;
-            int zPlaneHomogeneity = (int)((((QualityCheckDIN6868RecoResult)_params).SlicePosZHomogeneity + _zPosMM_StructureElement - vol.VolParameter.Origin[2]) / vol.VoxelSizeZ);
-            this.Logger.Info("slicePosZ homogeneity: {0}  originZ: {1}  -> slicePosZ homogeneity: {2}", ((QualityCheckDIN6868RecoResult)_params).SlicePosZHomogeneity, vol.VolParameter.Origin[2], zPlaneHomogeneity);
+            int zPlaneHomogeneity = (int)((_params.SlicePosZHomogeneity + _zPosMM_StructureElement - vol.VolParameter.Origin[2]) / vol.VoxelSizeZ);
+            this.Logger.Info("slicePosZ homogeneity: {0}  originZ: {1}  -> slicePosZ homogeneity: {2}", _params.SlicePosZHomogeneity, vol.VolParameter.Origin[2], zPlaneHomogeneity);
             if ((zPlaneHomogeneity >= 0) && (zPlaneHomogeneity < vol.VolSizeZ))
             {
                 for (int x = 0; x < _volSliceAxialHomogeneity.Width; x++)
@@ -859,7 +856,7 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
         /// object is the set held in _params, so these changes persist in the parameters that are
         /// serialised later.
         /// </summary>
-        private QualityCheck3D_ROIDefinitions SetRoiDefinitions(IImage<float> volumeSliceAxial, IImage<float> volumeSliceAvgAxial, Acquisition.Common.Defines.P2K_EO_FCTID_TYPE programNr, P2K_EO_FCTID_TYPE volumeArea, ref bool isServiceMode3DQalityCheck)
+        private QualityCheck3D_ROIDefinitions SetRoiDefinitions(IImage<float> volumeSliceAxial, IImage<float> volumeSliceAvgAxial, P2K_EO_FCTID_TYPE programNr, P2K_EO_FCTID_TYPE volumeArea, ref bool isServiceMode3DQalityCheck)
         {
             QualityCheck3D_ROIDefinitions retValue = _params.ROIs_11x10;
 
@@ -875,8 +872,8 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
                     retValue = _params.ROIs_11x10;
                     this.Logger.Info("using ROIs for volume size 11x10 (ProgramNo:{0})", programNr);
                     break;
-                case (P2K_EO_FCTID_TYPE)50332421:
-                case (P2K_EO_FCTID_TYPE)50332437:
+                case P2K_EO_FCTID_TYPE.P3D_DIN_TestImage_APKP_DOSE_Large:
+                case P2K_EO_FCTID_TYPE.P3D_APKP_ADJUST:
                     isServiceMode3DQalityCheck = true;
                     this.Logger.Info("3D quality check recording service mode (ProgramNo:{0})", programNr);
                     switch (volumeArea)
@@ -912,11 +909,11 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
             }
             this.Logger.Info("Axial Kernel Detected: {0}", axialKernelRoi);
             this.Logger.Info("Avg Axial Kernel Detected: {0}", avgAxialKernelRoi);
-            // ROI sizes are converted from mm to pixels. The value named ...MM is really 10 mm
+            // ROI sizes are converted from mm to pixels. The distance between the MTF ROIs is 10 mm
             // expressed in pixels. For example, a pixel size of 0.2 mm gives 50 px.
             double mtfRoiHeightPx = retValue.MTF_ROI1.HeightMM / volumeSliceAxial.PixelSizeY;
             double mtfRoiWidthPx = retValue.Spatial_ROI1.WidthMM / volumeSliceAvgAxial.PixelSizeX;
-            float distanceBeetweenMTFRoiMM = 10.0f / volumeSliceAxial.PixelSizeX;
+            float distanceBetweenMTFRoiPx = 10.0f / volumeSliceAxial.PixelSizeX;
 
             // Positions are converted from the pixel corner to mm relative to the slice centre.
             // The MTF ROI1 sits half an ROI height above the bottom edge of the kernel.
@@ -928,7 +925,7 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
                 return retValue;
             }
 
-            float mtf_ROI1_XPosMM = ((axialKernelRoi.X + 0.5f * distanceBeetweenMTFRoiMM) - (volumeSliceAxial.Width / 2.0f)) * volumeSliceAxial.PixelSizeX;
+            float mtf_ROI1_XPosMM = ((axialKernelRoi.X + 0.5f * distanceBetweenMTFRoiPx) - (volumeSliceAxial.Width / 2.0f)) * volumeSliceAxial.PixelSizeX;
             double vshift = Math.Abs(retValue.MTF_ROI1.XPosMM - mtf_ROI1_XPosMM);
             if (vshift > 10)
             {
@@ -941,7 +938,7 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D_DIN6868
             retValue.MTF_ROI1.XPosMM = mtf_ROI1_XPosMM;
             // ROI2 sits one 10 mm step inside the right edge of the kernel, while ROI1 sits half a
             // step inside the left edge.
-            retValue.MTF_ROI2.XPosMM = ((axialKernelRoi.X + axialKernelRoi.Width - distanceBeetweenMTFRoiMM) - (volumeSliceAxial.Width / 2.0f)) * volumeSliceAxial.PixelSizeX;
+            retValue.MTF_ROI2.XPosMM = ((axialKernelRoi.X + axialKernelRoi.Width - distanceBetweenMTFRoiPx) - (volumeSliceAxial.Width / 2.0f)) * volumeSliceAxial.PixelSizeX;
 
             retValue.Spatial_ROI1.YPosMM = (avgAxialKernelRoi.Y + avgAxialKernelRoi.Height - 0.5 * mtfRoiHeightPx - volumeSliceAvgAxial.Height / 2.0f) * volumeSliceAvgAxial.PixelSizeY;
             retValue.Spatial_ROI1.XPosMM = ((avgAxialKernelRoi.X + (avgAxialKernelRoi.Width - mtfRoiWidthPx) * 0.5) - volumeSliceAvgAxial.Width / 2.0f) * volumeSliceAvgAxial.PixelSizeX;
