@@ -1,6 +1,6 @@
 // Stand-in for the native denoiser post-filter and the smart pointer DenoiserPostFilterWrapper
-// holds it by (the type the wrapper names `c`): a pointer to a native block that stands for the
-// filter; the block given up by an exchange is freed. It filters nothing.
+// holds it by: a pointer to a native block that stands for the filter; the block given up by an
+// exchange is freed. It filters nothing.
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -8,13 +8,13 @@ using Evvovik.DataProcessing.Tools.Logging;
 
 namespace Evvovik.DataProcessing.Plugins.DenoiserPostFilter
 {
-    internal sealed class c : IDisposable
+    internal sealed class DenoiserPostFilterNativePointer : IDisposable
     {
         private static readonly Logger Log = new Logger("DenoiserPostFilterNative");
         private long _native;
 
         /// <summary>Creates the native filter.</summary>
-        public c()
+        public DenoiserPostFilterNativePointer()
         {
             _native = (long)Marshal.AllocHGlobal(IntPtr.Size);
             Log.Debug("denoiser post-filter created");

@@ -13,10 +13,10 @@ namespace Evvovik.DataProcessing.Plugins.DenoiserPostFilter
 {
     public class DenoiserPostFilterWrapper : System.IDisposable
     {
-        private readonly c m_spDenoiserPostFilterNative;
+        private readonly DenoiserPostFilterNativePointer m_spDenoiserPostFilterNative;
         public DenoiserPostFilterWrapper()
         {
-            m_spDenoiserPostFilterNative = new c();
+            m_spDenoiserPostFilterNative = new DenoiserPostFilterNativePointer();
         }
         private unsafe void ReleaseNativeOnDispose()
         {
