@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using Evvovik.Acquisition.Common.Defines;
 using Evvovik.DataProcessing.Base.DataTypes;
 
@@ -9,7 +8,7 @@ namespace Evvovik.DataProcessing.Tools.FFPanCommonWrapper
     public partial class FFPanRCUWrapper : IDisposable
     {
         private P2K_EO_FCTID_TYPE m_programType;
-        private P2K_EO_FCTID_TYPE m_tmAngle;
+        private P2K_EO_FCTID_TYPE m_tmjAngle;
         private P2K_EO_FCTID_TYPE m_jawRegion;
         private int m_PartImage;
 
@@ -60,13 +59,11 @@ namespace Evvovik.DataProcessing.Tools.FFPanCommonWrapper
             return m_PartImage;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool AllocateMemoryForPreCalcLayerImages(int width, int height, int numberOfImages)
         {
             return m_spFFPanRCUNative.AllocateMemoryForPreCalcLayerImages(width, height, numberOfImages);
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool AllocateMemoryForPreCalcAngleImages(int width, int height, int numberOfImages)
         {
             return m_spFFPanRCUNative.AllocateMemoryForPreCalcAngleImages(width, height, numberOfImages);
@@ -107,32 +104,30 @@ namespace Evvovik.DataProcessing.Tools.FFPanCommonWrapper
         {
             if (projectionMatricesList != null)
             {
-                {
-                    int projectionMatrixCount = projectionMatricesList.Count;
-                    // The native count is resized before any matrix is written, so each indexed
-                    // set has a slot. An empty list sets the count to zero, while a null list
-                    // leaves the engine's previous matrices in place.
-                    m_spFFPanRCUNative.ResizeProjectionMatrixAmount(projectionMatrixCount);
+                int projectionMatrixCount = projectionMatricesList.Count;
+                // The native count is resized before any matrix is written, so each indexed
+                // set has a slot. An empty list sets the count to zero, while a null list
+                // leaves the engine's previous matrices in place.
+                m_spFFPanRCUNative.ResizeProjectionMatrixAmount(projectionMatrixCount);
 
-                    for (int index = 0; index < projectionMatrixCount; ++index)
-                    {
-                        // Each matrix is passed as 3x4 elements, row by row, so the engine
-                        // receives (0,0)..(0,3), then row 1, then row 2, followed by the list
-                        // index.
-                        m_spFFPanRCUNative.SetProjectionMatrix(projectionMatricesList[index].At(0, 0),
-                                                             projectionMatricesList[index].At(0, 1),
-                                                             projectionMatricesList[index].At(0, 2),
-                                                             projectionMatricesList[index].At(0, 3),
-                                                             projectionMatricesList[index].At(1, 0),
-                                                             projectionMatricesList[index].At(1, 1),
-                                                             projectionMatricesList[index].At(1, 2),
-                                                             projectionMatricesList[index].At(1, 3),
-                                                             projectionMatricesList[index].At(2, 0),
-                                                             projectionMatricesList[index].At(2, 1),
-                                                             projectionMatricesList[index].At(2, 2),
-                                                             projectionMatricesList[index].At(2, 3),
-                                                             index);
-                    }
+                for (int index = 0; index < projectionMatrixCount; ++index)
+                {
+                    // Each matrix is passed as 3x4 elements, row by row, so the engine
+                    // receives (0,0)..(0,3), then row 1, then row 2, followed by the list
+                    // index.
+                    m_spFFPanRCUNative.SetProjectionMatrix(projectionMatricesList[index].At(0, 0),
+                                                         projectionMatricesList[index].At(0, 1),
+                                                         projectionMatricesList[index].At(0, 2),
+                                                         projectionMatricesList[index].At(0, 3),
+                                                         projectionMatricesList[index].At(1, 0),
+                                                         projectionMatricesList[index].At(1, 1),
+                                                         projectionMatricesList[index].At(1, 2),
+                                                         projectionMatricesList[index].At(1, 3),
+                                                         projectionMatricesList[index].At(2, 0),
+                                                         projectionMatricesList[index].At(2, 1),
+                                                         projectionMatricesList[index].At(2, 2),
+                                                         projectionMatricesList[index].At(2, 3),
+                                                         index);
                 }
             }
         }
@@ -146,24 +141,22 @@ namespace Evvovik.DataProcessing.Tools.FFPanCommonWrapper
         {
             if (sensorPointList != null)
             {
+                int sensorPointsCount = sensorPointList.Count;
+                // The count is resized before the points are written, as with the matrices. A
+                // null list keeps the engine's previous points.
+                m_spFFPanRCUNative.ResizeSensorPointsAmount(sensorPointsCount);
+
+                for (int index = 0; index < sensorPointsCount; ++index)
                 {
-                    int sensorPointsCount = sensorPointList.Count;
-                    // The count is resized before the points are written, as with the matrices. A
-                    // null list keeps the engine's previous points.
-                    m_spFFPanRCUNative.ResizeSensorPointsAmount(sensorPointsCount);
+                    // Each entry must hold at least three floats. Later elements are ignored.
+                    // A shorter array throws after the earlier points have already been set,
+                    // which leaves the native list partly updated.
+                    float[] sensorPoint = sensorPointList[index];
 
-                    for (int index = 0; index < sensorPointsCount; ++index)
-                    {
-                        // Each entry must hold at least three floats. Later elements are ignored.
-                        // A shorter array throws after the earlier points have already been set,
-                        // which leaves the native list partly updated.
-                        float[] sensorPoint = sensorPointList[index];
-
-                        m_spFFPanRCUNative.SetSensorPoint(sensorPoint[0],
-                                                           sensorPoint[1],
-                                                           sensorPoint[2],
-                                                           index);
-                    }
+                    m_spFFPanRCUNative.SetSensorPoint(sensorPoint[0],
+                                                       sensorPoint[1],
+                                                       sensorPoint[2],
+                                                       index);
                 }
             }
         }
@@ -175,7 +168,7 @@ namespace Evvovik.DataProcessing.Tools.FFPanCommonWrapper
         private void SetInternalWrapperMembers(P2K_EO_FCTID_TYPE programType, P2K_EO_FCTID_TYPE tmjAngle, P2K_EO_FCTID_TYPE jawRegion, int partImage)
         {
             m_programType = programType;
-            m_tmAngle = tmjAngle;
+            m_tmjAngle = tmjAngle;
             m_jawRegion = jawRegion;
             m_PartImage = partImage;
         }
@@ -184,7 +177,7 @@ namespace Evvovik.DataProcessing.Tools.FFPanCommonWrapper
         /// The native engine is freed only when disposing is true. A call with false releases
         /// nothing.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
