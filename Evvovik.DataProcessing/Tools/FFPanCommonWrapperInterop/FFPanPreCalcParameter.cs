@@ -1,5 +1,4 @@
 using Evvovik.Acquisition.Common.Defines;
-using Evvovik.DataProcessing.Tools.FFPanCommonWrapperInterop;
 using Evvovik.DataProcessing.Tools.Logging;
 using Evvovik.DataProcessing.Tools.TrackDataStorage;
 
