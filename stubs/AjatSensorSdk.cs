@@ -1,5 +1,5 @@
 // STAND-IN for the AJAT flat-panel sensor SDK, the sensor vendor's native library behind the
-// FFPAjatWrapper classes (021_Evvovik). Written from the wrappers' calls only: it allocates and
+// classes in Tools/FFPAjatWrapper. Written from the wrappers' calls only: it allocates and
 // frees the native structs and buffers they hand it, decodes the NVRAM blob into the sensor
 // fields, copies frames into data sets and images between buffers, fills masked lines from their
 // neighbours within the limit function, and reports success or failure codes. The struct layouts
