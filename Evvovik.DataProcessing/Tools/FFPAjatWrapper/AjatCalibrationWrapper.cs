@@ -31,7 +31,7 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper
     {
       if ((AjatCalibratorObject*)m_Calibrator != null)
       {
-       bool result = FreeCalibrator() ;
+        FreeCalibrator();
 
       }
       if ((AjatCalibrationParameters*)m_AjatCaliParamsNative != null)

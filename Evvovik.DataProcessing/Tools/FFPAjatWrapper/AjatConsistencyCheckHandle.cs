@@ -1,8 +1,6 @@
 namespace Evvovik {
     using System;
-    using System.Runtime.CompilerServices;
     using System.Runtime.ExceptionServices;
-    using System.Runtime.InteropServices;
     
     internal partial class AjatConsistencyCheckHandle : IDisposable {
         /// <summary>
@@ -22,8 +20,7 @@ namespace Evvovik {
             Destroy();
         }
         
-        [SpecialName()]
-        public static unsafe AjatConsistencyCheck* op_MemberSelection(AjatConsistencyCheckHandle an) {
+        public static unsafe AjatConsistencyCheck* MemberSelection(AjatConsistencyCheckHandle an) {
             return an._ptr;
         }
         
@@ -36,8 +33,8 @@ namespace Evvovik {
         /// explicitly or finalized.
         /// </summary>
         [HandleProcessCorruptedStateExceptions()]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0) {
-            if (A_0) {
+        protected virtual void Dispose(bool disposing) {
+            if (disposing) {
                 Destroy();
             }
             else {

@@ -27,11 +27,11 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper
         throw new ArgumentNullException("maskedLines");
       FreeAjatImg();
       m_AjatImg = new AjatImageWrapper();
-      m_AjImg = m_AjatImg.SetAjatImageManagedToNative(image);
-      m_LinesToBeMasked.op_Assign(new LineMaskHandle(ToNative(maskedLines)));
+      m_AjatImgNative = m_AjatImg.SetAjatImageManagedToNative(image);
+      m_LinesToBeMasked.Assign(new LineMaskHandle(ToNative(maskedLines)));
       m_iNumMaskedLines = maskedLines.Length;
       return AjatCalibrationWrapper.CheckAndLogTCCS_ReturnCode(
-        NativeMethods.AJAT_MaskerCorrectImage(m_AjatMasker, m_AjImg, m_LinesToBeMasked), "Ajat gap correction failed!");
+        NativeMethods.AJAT_MaskerCorrectImage(m_AjatMasker, m_AjatImgNative, m_LinesToBeMasked), "Ajat gap correction failed!");
     }
 
     /// <summary>One native block: the buffer, its lines, then each line's Max_lim and Min_lim.</summary>
@@ -66,7 +66,7 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper
 
     private unsafe void FinalizeNative()
     {
-      m_AjImg = null;
+      m_AjatImgNative = null;
       m_AjatMasker?.Destroy();
       m_AjatConsistencyCheck?.Destroy();
       m_LinesToBeMasked?.Destroy();

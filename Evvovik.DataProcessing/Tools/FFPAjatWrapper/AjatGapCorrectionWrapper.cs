@@ -20,7 +20,7 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
         
         private uint m_minImageWidthForAjatCall;
         
-        private unsafe AjatImage* m_AjImg;
+        private unsafe AjatImage* m_AjatImgNative;
         
         private AjatImageWrapper m_AjatImg;
         
@@ -46,23 +46,23 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
                         + GapSize);
             LimitFunction.Max_lim = new float[LimitFunction.Length];
             LimitFunction.Min_lim = new float[LimitFunction.Length];
-            double AjatLinesToProcessPara = ((double)(LineToprocess)
+            double halfLinesToProcess = ((double)(LineToprocess)
                         / 2);
-            int GapSizesd = LimitFunction.Length;
+            int length = LimitFunction.Length;
             for (int shft = 0; (shft < LineToprocess); shft = (shft + 1)) {
                 // The exponent equals -((L-1-shft)/(L/2))^2, so the factor is 1 at shft L-1 and
                 // smaller further out. For L 4 and shft 0 this is exp(-2.25), about 0.105, so
                 // Max_lim[0] is about 1 + 0.105*(Max_Lim-1).
-                double temp_Var = Math.Exp((((1
+                double weight = Math.Exp((((1
                                 - LineToprocess)
                                 + shft)
-                            / AjatLinesToProcessPara
+                            / halfLinesToProcess
                             * (LineToprocess - 1 - shft)
-                            / AjatLinesToProcessPara));
-                LimitFunction.Max_lim[shft] = ((float)((((float)(temp_Var)) * (Max_Lim - 1d)) + 1d));
-                LimitFunction.Max_lim[GapSizesd-1-shft] = LimitFunction.Max_lim[shft];
-                LimitFunction.Min_lim[shft] = ((float)((((float)(temp_Var)) * (Min_Lim - 1d)) + 1d));
-                LimitFunction.Min_lim[GapSizesd-1-shft] = LimitFunction.Min_lim[shft];
+                            / halfLinesToProcess));
+                LimitFunction.Max_lim[shft] = (float)((float)weight * (Max_Lim - 1d) + 1d);
+                LimitFunction.Max_lim[length - 1 - shft] = LimitFunction.Max_lim[shft];
+                LimitFunction.Min_lim[shft] = (float)((float)weight * (Min_Lim - 1d) + 1d);
+                LimitFunction.Min_lim[length - 1 - shft] = LimitFunction.Min_lim[shft];
             }
             // Runs after the ramp, so the centre of the gap holds the raw limits.
             for (int shft = LineToprocess; (shft 
@@ -81,42 +81,38 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
         }
         
         public unsafe IAjatImage<uint> GetCorrectedImage() {
-            AjatImageWrapper AjatImageWrapper = null;
             IAjatImage<uint> RetVal;
-            AjatImageWrapper AjatImageWrapper1 = new AjatImageWrapper();
-            // flag0 marks success. On an exception the finally disposes the wrapper, otherwise it
+            AjatImageWrapper imageWrapper = new AjatImageWrapper();
+            // succeeded marks success. On an exception the finally disposes the wrapper, otherwise it
             // is disposed after the finally, so it is disposed exactly once either way.
-            bool flag0 = false;
+            bool succeeded = false;
             try {
-                flag0 = false;
-                AjatImageWrapper = AjatImageWrapper1;
-                AjatImageWrapper.SetAjatImageNativeToManaged(this.m_AjImg);
-                RetVal = AjatImageWrapper.GetAjatImageManaged();
-                flag0 = true;
+                imageWrapper.SetAjatImageNativeToManaged(this.m_AjatImgNative);
+                RetVal = imageWrapper.GetAjatImageManaged();
+                succeeded = true;
             }
             finally {
-                if ((flag0 == false)) {
-                    AjatImageWrapper.Dispose();
+                if (!succeeded) {
+                    imageWrapper.Dispose();
                 }
             }
-            AjatImageWrapper.Dispose();
+            imageWrapper.Dispose();
             return RetVal;
         }
         
         private void FreeAjatImg() {
-            AjatImageWrapper temp_CCG = this.m_AjatImg;
-            if ((temp_CCG != null)) {
-                temp_CCG.Dispose();
+            if (this.m_AjatImg != null) {
+                this.m_AjatImg.Dispose();
                 // Cleared so a second call skips the dispose.
                 this.m_AjatImg = null;
             }
         }
         
         [HandleProcessCorruptedStateExceptions()]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0) {
+        protected virtual void Dispose(bool disposing) {
             // Nested finally blocks keep every handle dispose running even if an earlier step
             // throws. The image and native state are released before the handles.
-            if (A_0) {
+            if (disposing) {
                 try {
                     this.FreeAjatImg();
                     FinalizeNative();

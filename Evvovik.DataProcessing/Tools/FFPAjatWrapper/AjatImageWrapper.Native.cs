@@ -20,7 +20,7 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper
       if (source == null)
         throw new InvalidOperationException("No Ajat image to read");
       var image = new BasicAjatImage<uint>(source->Width, source->Height);
-      var native = AjatImageNativeHandle.op_MemberSelection(m_AjatImageNative);
+      var native = AjatImageNativeHandle.MemberSelection(m_AjatImageNative);
       native->Data = (uint*)GCHandleWrapperHandle.MemberSelection(m_imagehandleWrapper)->Pin(image.Data);
       native->Width = source->Width;
       native->Height = source->Height;
@@ -32,7 +32,7 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper
     /// <summary>Copies the managed image into native memory of this wrapper and returns the native image.</summary>
     internal unsafe AjatImage* SetAjatImageManagedToNative(IImage<uint> image)
     {
-      var native = AjatImageNativeHandle.op_MemberSelection(m_AjatImageNative);
+      var native = AjatImageNativeHandle.MemberSelection(m_AjatImageNative);
       if (m_bMemallocForImageData)
         NativeMethods.FreeMemory((long)native->Data);
       var bytes = image.Width * image.Height * 4L;

@@ -2,7 +2,6 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
     using System;
     using System.Runtime.CompilerServices;
     using System.Runtime.ExceptionServices;
-    using System.Runtime.InteropServices;
     using Evvovik;
     using Evvovik.DataProcessing.Base.DataTypes;
     using Evvovik.DataProcessing.Tools.DataLibManaged;
@@ -25,15 +24,14 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
             // The image buffer pointer sits at the start of the native struct, so it is freed and
             // zeroed before the struct itself is deleted.
             if (this.m_bMemallocForImageData) {
-                NativeMethods.FreeMemory(*((long*)(AjatImageNativeHandle.op_MemberSelection(this.m_AjatImageNative))));
-                *((long*)(AjatImageNativeHandle.op_MemberSelection(this.m_AjatImageNative))) = 0;
+                NativeMethods.FreeMemory(*(long*)AjatImageNativeHandle.MemberSelection(this.m_AjatImageNative));
+                *(long*)AjatImageNativeHandle.MemberSelection(this.m_AjatImageNative) = 0;
                 this.m_bMemallocForImageData = false;
             }
             // InterlockedExchange takes the pointer and leaves 0, so a repeated call passes 0
             // instead of the same pointer.
-            NativeMethods.delete(((void*)(this.m_AjatImageNative.InterlockedExchange(((long)(0))))), 52);
-            if ((((GCHandleWrapper*)(this.m_imagehandleWrapper)) 
-                        != null)) {
+            NativeMethods.delete((void*)this.m_AjatImageNative.InterlockedExchange(0), 52);
+            if ((GCHandleWrapper*)this.m_imagehandleWrapper != null) {
                 // The handle is freed only while it still has a target.
                 if ((NativeMethods.GetHandleTarget(GCHandleWrapperHandle.MemberSelection(this.m_imagehandleWrapper)) != null)) {
                     this.AjatImageWrapperFreeImageData();
@@ -50,18 +48,17 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
         }
         
         private unsafe void AjatImageWrapperFreeImageData() {
-            if ((((GCHandleWrapper*)(this.m_imagehandleWrapper)) 
-                        != null)) {
+            if ((GCHandleWrapper*)this.m_imagehandleWrapper != null) {
                 NativeMethods.FreeHandle(GCHandleWrapperHandle.MemberSelection(this.m_imagehandleWrapper));
                 this.m_imagehandleWrapper.Destroy();
             }
         }
         
         [HandleProcessCorruptedStateExceptions()]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0) {
+        protected virtual void Dispose(bool disposing) {
             // Native cleanup runs first and the handle objects are disposed after it. Nested
             // finally blocks keep each step running if one throws.
-            if (A_0) {
+            if (disposing) {
                 try {
                     Destruct();
                 }

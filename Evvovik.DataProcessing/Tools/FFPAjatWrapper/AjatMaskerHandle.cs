@@ -1,7 +1,6 @@
 namespace Evvovik {
     using System;
     using System.Runtime.ExceptionServices;
-    using System.Runtime.InteropServices;
     
     internal partial class AjatMaskerHandle : IDisposable {
         /// <summary>
@@ -30,8 +29,8 @@ namespace Evvovik {
         }
         
         [HandleProcessCorruptedStateExceptions()]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0) {
-            if (A_0) {
+        protected virtual void Dispose(bool disposing) {
+            if (disposing) {
                 Destroy();
             }
             else {

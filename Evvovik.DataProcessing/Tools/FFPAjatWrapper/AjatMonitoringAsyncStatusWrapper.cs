@@ -1,7 +1,6 @@
 namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
     using System;
     using System.Runtime.ExceptionServices;
-    using System.Runtime.InteropServices;
     using Evvovik;
     using Evvovik.DataProcessing.Tools.FFPAjatWrapper.Interop;
     
@@ -29,7 +28,7 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
             // Each call builds a new params object, so earlier results are snapshots that do not
             // update.
             this.m_FFPAjatWrapperMonitoringParams = new FFPAjatWrapperMonitoringAsyncStatusParams();
-            AjatAsyncStatus* pAjatAsyncStatus = AjatAsyncStatusHandle.op_MemberSelection(this.m_AjatAsyncStatus);
+            AjatAsyncStatus* pAjatAsyncStatus = AjatAsyncStatusHandle.MemberSelection(this.m_AjatAsyncStatus);
             // The percentage is the float at the start of the native status. The timeout comes
             // from the managed field, not from native memory.
             this.m_FFPAjatWrapperMonitoringParams.CompletionPercentage = *((float*)(pAjatAsyncStatus));
@@ -42,8 +41,8 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
         }
         
         [HandleProcessCorruptedStateExceptions()]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0) {
-            if (A_0) {
+        protected virtual void Dispose(bool disposing) {
+            if (disposing) {
                 this.m_AjatAsyncStatus.Dispose();
             }
         }

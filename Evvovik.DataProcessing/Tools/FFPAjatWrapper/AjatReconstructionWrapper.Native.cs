@@ -15,12 +15,12 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper
       m_ImageWrapper = new AjatImageWrapper();
       m_AjatReconstructor = new AjatReconstructorHandle();
       m_AjatReconstructor.Attach(NativeMethods.New<AjatReconstructor>());
-      var reconstructor = AjatReconstructorHandle.op_MemberSelection(m_AjatReconstructor);
+      var reconstructor = AjatReconstructorHandle.MemberSelection(m_AjatReconstructor);
       reconstructor->DataSet = dataSetWrapper.GetDataSetNative();
       reconstructor->Status = status == null ? null : status.GetAsyncStatusNative();
       m_AjatRecoParams = new AjatRecoParamsHandle();
       m_AjatRecoParams.Attach(NativeMethods.New<AjatReconstructionParameters>());
-      *AjatRecoParamsHandle.op_MemberSelection(m_AjatRecoParams) = new AjatReconstructionParameters
+      *AjatRecoParamsHandle.MemberSelection(m_AjatRecoParams) = new AjatReconstructionParameters
       {
         ImageRoi = ToNative(recoParams.ImageRoi), FrameRoi = ToNative(recoParams.FrameRoi),
         OriginX = recoParams.Origin.IX, OriginY = recoParams.Origin.IY, UpscalingFactor = recoParams.UpscalingFactor,

@@ -23,25 +23,21 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
         /// anything twice.
         /// </summary>
         private unsafe void FinalizeNative() {
-            if ((((AjatReconstructor*)(this.m_AjatReconstructor)) 
-                        != null)) {
+            if ((AjatReconstructor*)this.m_AjatReconstructor != null) {
                 // The engine is freed while the reconstructor still exists, because the free call
                 // takes the reconstructor pointer.
                 this.ReconFreeEngine();
-                NativeMethods.delete(((void*)(this.m_AjatReconstructor.InterlockedExchange(((long)(0))))), 8);
+                NativeMethods.delete((void*)this.m_AjatReconstructor.InterlockedExchange(0), 8);
             }
-            if ((((AjatReconstructionParameters*)(this.m_AjatRecoParams)) 
-                        != null)) {
-                NativeMethods.delete(((void*)(this.m_AjatRecoParams.InterlockedExchange(((long)(0))))), 76);
+            if ((AjatReconstructionParameters*)this.m_AjatRecoParams != null) {
+                NativeMethods.delete((void*)this.m_AjatRecoParams.InterlockedExchange(0), 76);
             }
-            if ((((AjatFramePosition*)(this.m_AjatCurrentPos)) 
-                        != null)) {
-                NativeMethods.delete(((void*)(this.m_AjatCurrentPos.InterlockedExchange(((long)(0))))), 20);
+            if ((AjatFramePosition*)this.m_AjatCurrentPos != null) {
+                NativeMethods.delete((void*)this.m_AjatCurrentPos.InterlockedExchange(0), 20);
             }
-            if ((((AjatFramePosition*)(this.m_AjatPreviousPos)) 
-                        != null)) {
+            if ((AjatFramePosition*)this.m_AjatPreviousPos != null) {
                 // The previous position is only cleared here, with no delete.
-                this.m_AjatPreviousPos.InterlockedExchange(((long)(0)));
+                this.m_AjatPreviousPos.InterlockedExchange(0);
             }
         }
         
@@ -62,8 +58,7 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
         public unsafe bool ReconFreeEngine() {
             bool RetVal = true;
             // With no reconstructor there is nothing to free, and the call reports true.
-            if ((((AjatReconstructor*)(this.m_AjatReconstructor)) 
-                        != null)) {
+            if ((AjatReconstructor*)this.m_AjatReconstructor != null) {
                 RetVal = (NativeMethods.AJAT_ReconFreeEngine((AjatReconstructor*)this.m_AjatReconstructor) == TCCS_ReturnCode.ReturnCode_OK);
             }
             return RetVal;
@@ -86,11 +81,11 @@ namespace Evvovik.DataProcessing.Tools.FFPAjatWrapper {
         }
         
         [HandleProcessCorruptedStateExceptions()]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0) {
+        protected virtual void Dispose(bool disposing) {
             // Native release comes first, so the engine is freed and the pointers are zeroed
             // before the owning handle objects are disposed. Nested finally blocks keep every
             // dispose running.
-            if (A_0) {
+            if (disposing) {
                 try {
                     this.FinalizeNative();
                 }

@@ -1,8 +1,6 @@
 namespace Evvovik {
     using System;
-    using System.Runtime.CompilerServices;
     using System.Runtime.ExceptionServices;
-    using System.Runtime.InteropServices;
     
     internal partial class LineMaskHandle : IDisposable {
         private unsafe std.NativeLineBuffer* _ptr;
@@ -26,18 +24,16 @@ namespace Evvovik {
             Destroy();
         }
         
-        [SpecialName()]
-        public unsafe LineMaskHandle op_Assign(LineMaskHandle an) {
+        public unsafe LineMaskHandle Assign(LineMaskHandle an) {
             // Self-assignment is skipped so the pointer is not detached from the handle that is
             // also receiving it.
-            if ((this != an)) {
+            if (this != an) {
                 Attach(an.Detach());
             }
             return this;
         }
         
-        [SpecialName()]
-        public static unsafe std.NativeLineBuffer* op_MemberSelection(LineMaskHandle an) {
+        public static unsafe std.NativeLineBuffer* MemberSelection(LineMaskHandle an) {
             return an._ptr;
         }
         
@@ -46,8 +42,8 @@ namespace Evvovik {
         }
         
         [HandleProcessCorruptedStateExceptions()]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0) {
-            if (A_0) {
+        protected virtual void Dispose(bool disposing) {
+            if (disposing) {
                 Destroy();
             }
             else {

@@ -141,7 +141,7 @@ namespace Evvovik
                 return (long)Interlocked.Exchange(ref *(IntPtr*)field, new IntPtr(value));
         }
 
-        public static T* op_MemberSelection(NativeHandle<T> an) { return an._ptr; }
+        public static T* MemberSelection(NativeHandle<T> an) { return an._ptr; }
         public static implicit operator T*(NativeHandle<T> an) { return an._ptr; }
 
         public void Dispose()
