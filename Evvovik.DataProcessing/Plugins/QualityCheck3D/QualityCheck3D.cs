@@ -81,13 +81,13 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D
             catch (AggregateException ex)
             {
                 // Cancellations are expected when we are stopped; any other exception (especially from deep inside rendering) is reported.
-                var ex2 = MiscStaticTools.GetExceptionsWithoutCancellation(ex, null);
+                var failures = MiscStaticTools.GetExceptionsWithoutCancellation(ex, null);
                 // Only non-cancellation exceptions are reported. The method then continues and
                 // still exports whatever results exist.
-                if (ex2 != null)
+                if (failures != null)
                 {
                     Logger.Error("FinishProcessing: _taskQ.WaitForFinish failed");
-                    OnError(ex2, LogLevel.Error, GetTranslator().GENERAL_INTERNALERROR);
+                    OnError(failures, LogLevel.Error, GetTranslator().GENERAL_INTERNALERROR);
                 }
             }
 
@@ -226,14 +226,14 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D
 
             // The slice index is a fraction of the volume size, truncated by the int cast. For
             // example, SlicePosX 0.5 with VolSizeX 511 gives index 255.
-            IVolumeSlice<T> slice = vol.GetSlice((int)(_params.SlicePosX * vol.VolSizeX), VolumeSliceOrientation.Sagittal);
-            // The converted slice is cast through object because the converter's static return
-            // type is not IVolumeSlice<float>.
-            res[0] = (IVolumeSlice<float>)(object)ImageGenericConverter.ConvertImage<T, float>(slice);
-            IVolumeSlice<T> slice2 = vol.GetSlice((int)(_params.SlicePosY * vol.VolSizeY), VolumeSliceOrientation.Coronal);
-            res[1] = (IVolumeSlice<float>)(object)ImageGenericConverter.ConvertImage<T, float>(slice2);
-            IVolumeSlice<T> slice3 = vol.GetSlice((int)(_params.SlicePosZ * vol.VolSizeZ), VolumeSliceOrientation.Axial);
-            res[2] = (IVolumeSlice<float>)(object)ImageGenericConverter.ConvertImage<T, float>(slice3);
+            IVolumeSlice<T> sagittal = vol.GetSlice((int)(_params.SlicePosX * vol.VolSizeX), VolumeSliceOrientation.Sagittal);
+            // The converted slice is cast back because the converter's static return type is
+            // IImage<float>, not IVolumeSlice<float>.
+            res[0] = (IVolumeSlice<float>)ImageGenericConverter.ConvertImage<T, float>(sagittal);
+            IVolumeSlice<T> coronal = vol.GetSlice((int)(_params.SlicePosY * vol.VolSizeY), VolumeSliceOrientation.Coronal);
+            res[1] = (IVolumeSlice<float>)ImageGenericConverter.ConvertImage<T, float>(coronal);
+            IVolumeSlice<T> axial = vol.GetSlice((int)(_params.SlicePosZ * vol.VolSizeZ), VolumeSliceOrientation.Axial);
+            res[2] = (IVolumeSlice<float>)ImageGenericConverter.ConvertImage<T, float>(axial);
 
             return res;
         }
