@@ -358,7 +358,7 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D
             // material and MTF50 data, each with its own precision. The MTF and frequency lists
             // are handed over as the same list objects, so later changes to ModulationTransfer or
             // FrequencySampling show up in the result.
-            var result = new QualityCheckEvvovik3DRecoResultFDA
+            return new QualityCheckEvvovik3DRecoResultFDA
             {
                 CheckProjImageNo = (int)CheckProjImageNo,
 
@@ -395,8 +395,6 @@ namespace Evvovik.DataProcessing.Plugins.QualityCheck3D
 
                 LengthMeasurementQualityParam = ConvertQualityParam(LengthMeasurementQualityParam)
             };
-
-            return result;
         }
 
         /// <summary>
