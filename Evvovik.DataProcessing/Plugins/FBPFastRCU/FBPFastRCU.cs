@@ -82,7 +82,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPFastRCU
 
             try
             {
-                _volume.SetComplete(0);
+                _volume.SetComplete(SegmentState.Unchanged);
                 Logger.Info("FinishProcessing wait for TaskQ");
                 TaskQ.WaitForFinish();
                 Logger.Info("FinishProcessing wait for TaskQ complete");
@@ -237,10 +237,10 @@ namespace Evvovik.DataProcessing.Plugins.FBPFastRCU
                 }
 
                 string wkey = "OriginalRadiatedWidth";
-                var image1 = (IGenericImage) projImageIn;
-                int radWidth = GetMetaData(wkey, image1.GetMetaDataIndex(wkey), image1.Roi.Width);
+                var firstImage = (IGenericImage) projImageIn;
+                int radWidth = GetMetaData(wkey, firstImage.GetMetaDataIndex(wkey), firstImage.Roi.Width);
                 var projMatrix = await this.GetProjectionMatrixStorageAsync(GetCancellationToken());
-                _rotCenter = this.GetRotationCenter(projMatrix, radWidth, image1.Height);
+                _rotCenter = this.GetRotationCenter(projMatrix, radWidth, firstImage.Height);
                 _fbpFastRCUWrapper.SetProjectionMatrices(projMatrix);
 
 
@@ -261,7 +261,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPFastRCU
                 // centre and copied to parameters, wrapper, volume and metadata so they all agree.
                 if (!_updateDone)
                 {
-                    var voxSize = new[] {(float) _rcuParams.VoxelSizeX, (float) _rcuParams.VoxelSizeY, (float) _rcuParams.VoxelSizeZ};
+                    var voxSize = new[] {_rcuParams.VoxelSizeX, _rcuParams.VoxelSizeY, _rcuParams.VoxelSizeZ};
                     var volSize = new[] {_rcuParams.VolSizeX, _rcuParams.VolSizeY, _rcuParams.VolSizeZ};
                     double[] tmpOrigin;
                     _common.ReCalcOrigin(_rotCenter, out tmpOrigin, voxSize, volSize);
