@@ -11,19 +11,19 @@ namespace Evvovik.DataProcessing.Plugins.FBPFastRCU
     {
         public FBPFastRCUWrapper()
         {
-            m_spFBPFastRCUNative = new Evvovik.FBPFastRCUEngine();
+            _engine = new Evvovik.FBPFastRCUEngine();
         }
 
         /// <summary>Sets up the engine's volume; false when the engine refuses the settings.</summary>
         public bool Initialize(FBPFastRCUParameter parameter)
         {
-            return m_spFBPFastRCUNative.Initialize(parameter);
+            return _engine.Initialize(parameter);
         }
 
         /// <summary>The projection matrices of the views, projection i using matrix i.</summary>
         public void SetProjectionMatrices(ProjectionMatrixStorage matrices)
         {
-            m_spFBPFastRCUNative.SetProjectionMatrices(matrices);
+            _engine.SetProjectionMatrices(matrices);
         }
 
         /// <summary>
@@ -40,25 +40,25 @@ namespace Evvovik.DataProcessing.Plugins.FBPFastRCU
                 return false;
             for (int i = minRow * image.Width; i < maxRow * image.Width; i++)
                 data[i] = floats != null ? floats.Data[i] : shorts.Data[i];
-            return m_spFBPFastRCUNative.PushProjection(projection.Index, data, image.Width, image.Height);
+            return _engine.PushProjection(projection.Index, data, image.Width, image.Height);
         }
 
         /// <summary>Waits until every pushed projection is in the volume.</summary>
         public void Finish()
         {
-            m_spFBPFastRCUNative.Finish();
+            _engine.Finish();
         }
 
         /// <summary>Copies axial slice sliceNr of the engine's volume into data.</summary>
         public void GetAxialSlice(int sliceNr, float[] data)
         {
-            m_spFBPFastRCUNative.GetAxialSlice(sliceNr, data);
+            _engine.GetAxialSlice(sliceNr, data);
         }
 
         /// <summary>Frees the engine's volume.</summary>
         public void Release()
         {
-            m_spFBPFastRCUNative.Release();
+            _engine.Release();
         }
     }
 }

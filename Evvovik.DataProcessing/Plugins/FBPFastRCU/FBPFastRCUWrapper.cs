@@ -6,7 +6,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPFastRCU
         /// <summary>
         /// FBPFastRCU Native interface
         /// </summary>
-        private readonly Evvovik.IFBPFastRCU m_spFBPFastRCUNative;
+        private readonly Evvovik.IFBPFastRCU _engine;
 
         /// <summary>
         /// Set rotation origin
@@ -16,7 +16,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPFastRCU
         {
             // Needs at least four values; extra elements are ignored, and a shorter array throws
             // before the native engine is called.
-            m_spFBPFastRCUNative.SetOrigin(origin[0], origin[1], origin[2], origin[3]);
+            _engine.SetOrigin(origin[0], origin[1], origin[2], origin[3]);
 
         }
         /// <summary>
@@ -27,7 +27,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPFastRCU
         {
             // Needs at least three values; extra elements are ignored, and a shorter array throws
             // before reaching the native engine.
-            m_spFBPFastRCUNative.SetRotCenter(rotCenter[0], rotCenter[1], rotCenter[2]);
+            _engine.SetRotCenter(rotCenter[0], rotCenter[1], rotCenter[2]);
         }
 
         #region IDisposable
@@ -51,7 +51,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPFastRCU
                 finally
                 {
                     //Ensure Dispose is called for native
-                    m_spFBPFastRCUNative.Dispose();
+                    _engine.Dispose();
                 }
             }
         }
