@@ -25,7 +25,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPReferenceRCU {
 
         private int _xRayImages = -1;
 
-        private Tools.RCUCommon.ConeBeamRCUCommon _common;
+        private ConeBeamRCUCommon _common;
         private FBPReferenceRCUWrapper _fbpReferenceRCUWrapper;
         private int _finishedProjections;
         private long _memoryPressure;
@@ -132,8 +132,8 @@ namespace Evvovik.DataProcessing.Plugins.FBPReferenceRCU {
             try
             {
                 // Marks the volume as not yet complete while its slices are being filled.
-                // SetComplete(1) follows only after every slice has been copied.
-                _volume.SetComplete(0);
+                // SetComplete(SegmentState.Changed) follows only after every slice has been copied.
+                _volume.SetComplete(SegmentState.Unchanged);
 
                 // wait for all back projections to finish (e.g. all backprojection jobs are in the taskqueue, waiting for execution)
                 TaskQ.WaitForFinish();
@@ -209,7 +209,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPReferenceRCU {
                 // Completion is set before the metadata indices are attached. All of it happens
                 // before ForwardDataObject, so the next component receives a finished volume with
                 // its metadata.
-                _volume.SetComplete(1);
+                _volume.SetComplete(SegmentState.Changed);
                 _volume.SetMetaDataIndex(wProjectionWidth, SetMetaData(wProjectionWidth, _projectionWidth));
                 _volume.SetMetaDataIndex(wProjectionHeight, SetMetaData(wProjectionHeight, _projectionHeight));
                 _volume.SetMetaDataIndex("IncisalPoint", SetMetaData("IncisalPoint", _common.GetIncisalPoint()));
@@ -365,7 +365,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPReferenceRCU {
                     _common = null;
                     _volume = null;
                     SetMemoryPressure((long) _volParameter.VolSizeX * _volParameter.VolSizeY * _volParameter.VolSizeZ * 4);
-                    _rcuParams = _orgParams.Clone() as FBPReferenceRCUParameter;
+                    _rcuParams = _orgParams.Clone();
                 }
 
                 var volSize = new[] {_rcuParams.VolSizeX, _rcuParams.VolSizeY, _rcuParams.VolSizeZ};
@@ -425,7 +425,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPReferenceRCU {
             }
             // Origin is the same array as in _rcuParams, not a copy. Later writes through either
             // object are seen by both.
-            var volumeParameter = new VolumeParameter
+            _volParameter = new VolumeParameter
             {
                 VolSizeX = _rcuParams.VolSizeX,
                 VolSizeY = _rcuParams.VolSizeY,
@@ -435,7 +435,6 @@ namespace Evvovik.DataProcessing.Plugins.FBPReferenceRCU {
                 VoxelSizeZ = _rcuParams.VoxelSizeZ,
                 Origin = _rcuParams.Origin
             };
-            _volParameter = volumeParameter;
 
             if (_rcuParams.SliceMode)
             {
