@@ -53,7 +53,7 @@ namespace Evvovik.DataProcessing.Plugins.FBPReferenceRCU
                 // keeps its previous value.
                 if (value == VolumeSliceOrientation.Custom)
                 {
-                    throw new ArgumentException(String.Format("Custom Slice Orientation not allowed"));
+                    throw new ArgumentException("Custom Slice Orientation not allowed");
                 }
                 else
                 {
