@@ -12,13 +12,13 @@ internal class NativeHandle : IDisposable
         _ptr = null;
     }
 
-    public unsafe NativeHandle op_Assign(DiaphragmCorrectorNative* t)
+    public unsafe NativeHandle Assign(DiaphragmCorrectorNative* t)
     {
         Attach(t);
         return this;
     }
 
-    public static unsafe DiaphragmCorrectorNative* op_MemberSelection(NativeHandle handle)
+    public static unsafe DiaphragmCorrectorNative* MemberSelection(NativeHandle handle)
     {
         return handle._ptr;
     }
@@ -37,9 +37,8 @@ internal class NativeHandle : IDisposable
                 if (previous != null)
                 {
                     NativeMethods.DestructCorrector(previous);
-                    // The destructor runs before the memory is freed; 120 must match the struct's
-                    // declared Size.
-                    NativeMethods.Delete((void*)previous, 120ul);
+                    // The destructor runs before the memory is freed.
+                    NativeMethods.Delete(previous, (ulong)sizeof(DiaphragmCorrectorNative));
                 }
                 _ptr = t;
             }
@@ -52,7 +51,7 @@ internal class NativeHandle : IDisposable
         if (current != null)
         {
             NativeMethods.DestructCorrector(current);
-            NativeMethods.Delete((void*)current, 120ul);
+            NativeMethods.Delete(current, (ulong)sizeof(DiaphragmCorrectorNative));
         }
         // Clearing the pointer makes repeated Destroy or Dispose calls free nothing twice.
         _ptr = null;

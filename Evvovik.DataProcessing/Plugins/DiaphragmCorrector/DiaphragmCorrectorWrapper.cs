@@ -13,7 +13,7 @@ namespace Evvovik.DataProcessing.Plugins.DiaphragmCorrector
 
         public unsafe void SetEdgeValues(int minX, int maxX, int minY, int maxY)
         {
-            NativeMethods.SetEdgeValues(NativeHandle.op_MemberSelection(m_spDiaphragmCorrectorNative), minX, maxX, minY, maxY);
+            NativeMethods.SetEdgeValues(NativeHandle.MemberSelection(m_spDiaphragmCorrectorNative), minX, maxX, minY, maxY);
         }
 
 
@@ -38,7 +38,7 @@ namespace Evvovik.DataProcessing.Plugins.DiaphragmCorrector
                 }
                 finally
                 {
-                    ((IDisposable)m_spDiaphragmCorrectorNative).Dispose();
+                    m_spDiaphragmCorrectorNative.Dispose();
                 }
             }
         }

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace Evvovik.DataProcessing.Plugins.DiaphragmCorrector
 {
 	/// <summary>
-	/// Size must equal the 120 bytes NativeHandle passes to Delete.
+	/// NativeHandle passes its Size to Delete.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 120)]
 	[NativeCppClass]
