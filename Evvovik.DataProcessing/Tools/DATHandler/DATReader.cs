@@ -100,8 +100,8 @@ namespace Evvovik.DataProcessing.Tools.DATHandler
             {
                 if (fi.FullName.Contains(".xml"))
                 {
-                    var xElementB = XDocument.Load(Path.Combine(_inPath, fi.FullName));
-                    var fbpParams = xElementB.Descendants("FBPParams");
+                    var document = XDocument.Load(Path.Combine(_inPath, fi.FullName));
+                    var fbpParams = document.Descendants("FBPParams");
 
                     var libParams = from simpleItem in fbpParams.Descendants("LibParams") select simpleItem;
                     foreach (var lP in libParams)
@@ -129,7 +129,7 @@ namespace Evvovik.DataProcessing.Tools.DATHandler
                 }
             }
 
-            var sliceIter = 0;
+            var sliceCount = 0;
 
             foreach (var fi in arrFi)
             {
@@ -156,7 +156,7 @@ namespace Evvovik.DataProcessing.Tools.DATHandler
                         var volSlice = new BasicVolumeSlice<ushort>(_volSizeX, _volSizeY, image.Data);
                         _volume.SetSlice(sliceIdx, volSlice);
 
-                        sliceIter++;
+                        sliceCount++;
                     }
                     catch (Exception ex)
                     {
@@ -173,20 +173,20 @@ namespace Evvovik.DataProcessing.Tools.DATHandler
                 }
             }
 
-            if (sliceIter == 0)
+            if (sliceCount == 0)
             {
                 _logger.Warn("There are no dat-files in the directory {0}. No volume added.", _inPath);
                 _volume = null;
                 return;
             }
 
-            _logger.Info("Added {0} slices to volume.", sliceIter);
+            _logger.Info("Added {0} slices to volume.", sliceCount);
 
             // The count includes every .dat file read, so duplicate indices can reach VolSizeZ
             // while slices are still missing.
-            if (sliceIter != _volSizeZ)
+            if (sliceCount != _volSizeZ)
             {
-                _logger.Warn("Volume size is {0} {1} {2} but only {3} slices were added.", _volSizeX, _volSizeY, _volSizeZ, sliceIter);
+                _logger.Warn("Volume size is {0} {1} {2} but only {3} slices were added.", _volSizeX, _volSizeY, _volSizeZ, sliceCount);
             }
         }
     }
